@@ -1,0 +1,13 @@
+using System.Windows.Forms;
+using RennoRio.Business;
+using RennoRio.Business.Database;
+using RennoRio.Business.Crypto;
+
+namespace NoteCaddy.Business
+{
+    public static class GameCoordinator
+    {
+        public static bool IsAuthenticationComplete;
+		public static bool IsSuperSlowMotion;
+    }
+}

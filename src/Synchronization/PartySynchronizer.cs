@@ -1,0 +1,74 @@
+using System.Collections.Generic;
+using System.Linq;
+using RennoRio.Business;
+using RennoRio.Business.Database;
+
+namespace NoteCaddy.Business.Synchronization
+{
+    public class PartySynchronizer : NoteSynchronizer
+    {
+        private PartyNotes pNotes;
+
+        public PartySynchronizer(List<AbstractPostgre> databases, string notesFile, bool isConsolidatePt3Notes, List<string> groupings, bool isOrder, bool isShowPercentages, bool isLogging, bool isSeparateGroupsWithSpace,
+            bool isCaddyToClient, bool isClientToManual, bool isManualToClient)
+            : base(databases, notesFile, isConsolidatePt3Notes, groupings, isOrder, isShowPercentages, isLogging, isSeparateGroupsWithSpace, isCaddyToClient, isClientToManual, isManualToClient)
+        {
+            site = Sites.Party;
+            pNotes = PartyNotes.LoadFile(notesFile);
+        }
+
+        protected override List<Player> AddNoteFilePlayers(List<Player> dbPlayers)
+        {
+            foreach (var note in pNotes.Notes)
+            {
+                if (dbPlayers.Where(l => l.Name == note.Player).Count() == 0)
+                {
+                    foreach (AbstractPostgre databasePair in databases)
+                    {
+                        Player player = GlobalController.PlayerLibrary.GetPlayer(note.Player, Sites.Party, databasePair);
+                        if (player != null)
+                        {
+                            player.ClientNotes = new ClientNotes {Text = note.Note };
+                            dbPlayers.Add(player);
+                            break;
+                        }
+                    }
+                }
+                else
+                {
+                    Player player = dbPlayers.First(l => l.Name == note.Player);
+                    player.ClientNotes = new ClientNotes {Text = note.Note };
+                }
+            }
+            foreach (var player in dbPlayers.Where(d => d.ClientNotes == null))
+            {
+                player.ClientNotes = new ClientNotes {  Text = "" };
+            }
+            return dbPlayers;
+        }
+
+        protected override void PersistNoteFile(List<Player> players)
+        {
+            pNotes.Notes.Clear();
+            foreach (Player player in players)
+            {
+                PartyNotes.PNote note = new PartyNotes.PNote
+                {
+                    Player = player.Name,
+                    Note = "",
+                };
+                foreach (NoteDetails noteDetails in player.FileNotes.OrderByPrefix())
+                {
+                    if (isShowPercentages)
+                    {
+                        noteDetails.ShowPercentage = true;
+                    }
+                    note.Note += noteDetails + "\r\n";
+                }
+                pNotes.Notes.Add(note);
+            }
+            pNotes.SaveFile(notesFile);
+        }
+
+    }
+}
