@@ -641,7 +641,7 @@ namespace NoteCaddy.Business {
 			string path = OutputPath + "\\ColorDefinitions.xml";
 
 			if (!File.Exists(path)) {
-				File.WriteAllText(path, Rennorio.Business.DefaultColors.ColorFile);
+				File.WriteAllText(path, RennoRio.Business.DefaultColors.ColorFile);
 			}
 
 			ColorManager = ColorManager.Load(path);

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-using AssaultWare.Business;
+using RennoRio.Business;
 
 namespace NoteCaddy.Business
 {

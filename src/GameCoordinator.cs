@@ -1,7 +1,6 @@
 using System.Windows.Forms;
 using RennoRio.Business;
 using RennoRio.Business.Database;
-using RennoRio.Business.Crypto;
 
 namespace NoteCaddy.Business
 {

@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using AssaultWare.Business;
-using AssaultWare.Business.Database;
+using RennoRio.Business;
+using RennoRio.Business.Database;
 using System.Collections.Concurrent;
 using System.Threading;
 
@@ -30,7 +30,7 @@ namespace NoteCaddy.Business
             thread.Start();
         }
 
-        public List<NoteDetails> GetPlayerNotes(int playerID, AssaultWare.Business.Database.AbstractPostgre db, string pokerGameType, int numberOfPlayers, string tourneyNumber, bool isImmediate, bool isCritical, bool isAllowHoldem, bool isAllowOmaha, int averageStackSize, int upperLimit, string tableName, bool isReallyFuckingImmediate = false)
+        public List<NoteDetails> GetPlayerNotes(int playerID, RennoRio.Business.Database.AbstractPostgre db, string pokerGameType, int numberOfPlayers, string tourneyNumber, bool isImmediate, bool isCritical, bool isAllowHoldem, bool isAllowOmaha, int averageStackSize, int upperLimit, string tableName, bool isReallyFuckingImmediate = false)
         {
             System.Globalization.CultureInfo oldCure = Thread.CurrentThread.CurrentCulture;
             try
@@ -403,25 +403,25 @@ namespace NoteCaddy.Business
             if (defs.Count > 0)
             {
                 Player player = GlobalController.PlayerLibrary.GetPlayer(cr.PlayerID, model.Databases[0]);
-                GameTypes gameType = GameTypes.NoLimitHold;
-                GameSizes gameSize = GameSizes.Six_Max;
+                GameTypes gameType = GameTypes.Holdem;
+                GameSizes gameSize = GameSizes.SixMax;
                 TableTypes tableType = TableTypes.Cash;
                 if (cr.PokerGameType.ToLower().Contains("omaha"))
                 {
-                    gameType = GameTypes.NoLimitOmaha;
+                    gameType = GameTypes.Omaha;
                 }
 
                 if (cr.NumberOfPlayers == 0)
                 {
-                    gameSize = GameSizes.All;
+                    gameSize = GameSizes.MultiTable;
                 }
                 else if (cr.NumberOfPlayers > 6)
                 {
-                    gameSize = GameSizes.Full_Ring;
+                    gameSize = GameSizes.FullRing;
                 }
                 else if (cr.NumberOfPlayers == 2)
                 {
-                    gameSize = GameSizes.Heads_Up;
+                    gameSize = GameSizes.HeadsUp;
                 }
 
                 if (!String.IsNullOrEmpty(cr.TourneyNumber))
@@ -439,7 +439,7 @@ namespace NoteCaddy.Business
                 {
                     foreach (PlayerStats ps in allStats)
                     {
-                        if (gameSize == GameSizes.All || (ps.GameSize == gameSize && ps.GameType == gameType))
+                        if (gameSize == GameSizes.MultiTable || (ps.GameSize == gameSize && ps.GameType == gameType))
                         {
                             string errorLog = "";
                             if (def.IsStatsMeetCriteria(player.Name, player.Site, ps, model.Databases, GlobalController.IsLogging, out errorLog, false))

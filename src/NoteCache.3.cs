@@ -24,7 +24,7 @@ namespace NoteCaddy.Business
             }
 
             // golden filters
-            GameTypes gameType = GameTypes.LimitHoldem;
+            GameTypes gameType = GameTypes.Holdem;
             GameSizes gameSize = GameSizes.SixMax;
             TableTypes tableType = TableTypes.Cash;
 
@@ -48,7 +48,7 @@ namespace NoteCaddy.Business
             }
             else if (requestedPlayer.NumberOfPlayers == 2)
             {
-                gameSize = GameSizes.Headsup;
+                gameSize = GameSizes.HeadsUp;
             }
 
             if (!String.IsNullOrEmpty(requestedPlayer.TourneyNumber))
@@ -96,7 +96,7 @@ namespace NoteCaddy.Business
             if (!requestedPlayer.IsAllowHoldem)
             {
                 progress = 15;
-                matchingNotes = new List<NoteDetails>(matchingNotes.Where(n => n.GameType != GameTypes.LimitHoldem || n.Definition.ID.ToString().In(model.FreeDefinitions.ToArray())));
+                matchingNotes = new List<NoteDetails>(matchingNotes.Where(n => n.GameType != GameTypes.Holdem || n.Definition.ID.ToString().In(model.FreeDefinitions.ToArray())));
                 progress = 16;
             }
 
@@ -183,9 +183,9 @@ namespace NoteCaddy.Business
             }
             
             progress = 25;
-            if (!announcedPlayers.Contains(requestedPlayer.PlayerID) && dw != null && player.DbNotes.Count > 0)
+            if (!announcedPlayers.Contains(requestedPlayer.PlayerID) && playerNotesLoaded != null && player.DbNotes.Count > 0)
             {
-                dw(this,new PlayerNotesLoadedEventArgs() { PlayerID = requestedPlayer.PlayerID, PlayerName = player.Name});
+                playerNotesLoaded(this,new PlayerNotesLoadedEventArgs() { PlayerID = requestedPlayer.PlayerID, PlayerName = player.Name});
                 announcedPlayers.Add(requestedPlayer.PlayerID);
             }
             

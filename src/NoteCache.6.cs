@@ -1,8 +1,6 @@
 using RennoRio.Business;
 using RennoRio.Business.Database;
-using RennoRio.Business.Settings;
 using System.Windows;
-using RennoRio.Business.Resources;
 
 namespace NoteCaddy.Business
 {

@@ -345,11 +345,10 @@ namespace NoteCaddy.Business
                 string gameSize = "";
                 switch (ph.Hand.GameSize)
                 {
-                    case GameSizes.Nine:
+                    case GameSizes.FullRing:
                         gameSize = "9m";
                         break;
-                    case GameSizes.SixHighMedium:
-                    case GameSizes.SixLowMedium:
+                    case GameSizes.SixMax:
                         gameSize = "6m";
                         break;
 

@@ -304,7 +304,7 @@ namespace NoteCaddy.Business
                         det.ShowPrefix = true;
 
                         if (det.GameSize == GameSizes.NoLimit)
-                            det.GameSize = GameSizes.SixPlayer;
+                            det.GameSize = GameSizes.SixMax;
 
                         if (det.Definition.PlayerPartitionRanges.Count > 0)
                         {

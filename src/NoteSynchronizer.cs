@@ -119,7 +119,7 @@ namespace NoteCaddy.Business {
                                         this.isManualToClient);
                         break;
                     }
-                    case Sites.Winning: {
+                    case Sites.OnGame: {
                         this.synchronizer = new OnGameSynchronizer(this.databases,
                                         this.notesFile,
                                         this.ptCompression,

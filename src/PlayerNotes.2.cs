@@ -13,24 +13,24 @@ namespace NoteCaddy.Business
         {
             add
             {
-                EventHandler<PlayerNotesLoadedEventArgs> current = apa;
+                EventHandler<PlayerNotesLoadedEventArgs> current = playerNotesUpdatedHandler;
                 EventHandler<PlayerNotesLoadedEventArgs> previous;
                 do
                 {
                     previous = current;
                     var combined = (EventHandler<PlayerNotesLoadedEventArgs>)Delegate.Combine(previous, value);
-                    current = Interlocked.CompareExchange(ref apa, combined, previous);
+                    current = Interlocked.CompareExchange(ref playerNotesUpdatedHandler, combined, previous);
                 } while (current != previous);
             }
             remove
             {
-                EventHandler<PlayerNotesLoadedEventArgs> current = apa;
+                EventHandler<PlayerNotesLoadedEventArgs> current = playerNotesUpdatedHandler;
                 EventHandler<PlayerNotesLoadedEventArgs> previous;
                 do
                 {
                     previous = current;
                     var reduced = (EventHandler<PlayerNotesLoadedEventArgs>)Delegate.Remove(previous, value);
-                    current = Interlocked.CompareExchange(ref apa, reduced, previous);
+                    current = Interlocked.CompareExchange(ref playerNotesUpdatedHandler, reduced, previous);
                 } while (current != previous);
             }
         }

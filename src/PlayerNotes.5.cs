@@ -78,9 +78,9 @@ namespace NoteCaddy.Business
 
         private void NoteCache_playerNotesLoaded(object sender, PlayerNotesLoadedEventArgs e)
         {
-            if (apa != null)
+            if (playerNotesUpdatedHandler != null)
             {
-                apa.Invoke(this, e);
+                playerNotesUpdatedHandler.Invoke(this, e);
             }
         }
 

@@ -4,8 +4,8 @@ using System.Threading;
 using System.Linq;
 using System.Data;
 
-using AssaultWare.Business;
-using AssaultWare.Business.Database;
+using RennoRio.Business;
+using RennoRio.Business.Database;
 
 namespace NoteCaddy.Business.ColorCoding
 {

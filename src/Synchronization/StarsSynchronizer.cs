@@ -14,7 +14,7 @@ namespace NoteCaddy.Business.Synchronization
             bool isCaddyToClient, bool isClientToManual, bool isManualToClient)
             : base(databases, notesFile, isConsolidatePt3Notes, groupings, isOrder, isShowPercentages, isLogging, isSeparateGroupsWithSpace, isCaddyToClient, isClientToManual, isManualToClient)
         {
-            site = Sites.Stars;
+            site = Sites.PokerStars;
             psNotes = PokerStarsNotes.LoadFile(notesFile);
         }
 
@@ -26,7 +26,7 @@ namespace NoteCaddy.Business.Synchronization
                 {
                     foreach (AbstractPostgre databasePair in databases)
                     {
-                        Player player = GlobalController.PlayerLibrary.GetPlayer(note.player, Sites.Stars, databasePair);
+                        Player player = GlobalController.PlayerLibrary.GetPlayer(note.player, Sites.PokerStars, databasePair);
                         if (player != null)
                         {
                             player.ClientNotes = new ClientNotes {ColorCode = note.label, Text = note.Note, TimeStamp = note.update };

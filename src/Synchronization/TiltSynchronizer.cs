@@ -13,7 +13,7 @@ namespace NoteCaddy.Business.Synchronization
            bool isCaddyToClient, bool isClientToManual, bool isManualToClient)
             : base(databases, notesFile, isConsolidatePt3Notes, groupings, isOrder, isShowPercentages, isLogging, isSeparateGroupsWithSpace, isCaddyToClient, isClientToManual, isManualToClient)
         {
-            site = Sites.Tilt;
+            site = Sites.FullTilt;
             ftpNotes = FullTiltNotes.LoadFile(notesFile);
         }
 
@@ -25,7 +25,7 @@ namespace NoteCaddy.Business.Synchronization
                 {
                     foreach (AbstractPostgre databasePair in databases)
                     {
-                        Player player = GlobalController.PlayerLibrary.GetPlayer(note.PlayerId, Sites.Tilt, databasePair);
+                        Player player = GlobalController.PlayerLibrary.GetPlayer(note.PlayerId, Sites.FullTilt, databasePair);
                         if (player != null)
                         {
                             player.ClientNotes = new ClientNotes { ColorCode = note.ColourIx??("-1"), Text = note.Text };

@@ -1,0 +1,115 @@
+using System;
+using System.Collections.Generic;
+using RennoRio.Business.Database;
+
+namespace RennoRio.Business
+{
+    /// <summary>
+    /// A note definition: which actions in a hand make a note, and how the note reads.
+    /// </summary>
+    [Serializable]
+    public class ReadDescription
+    {
+        public Guid ID { get; set; }
+        public string Name { get; set; }
+        public string Category { get; set; }
+        public string Output { get; set; }
+        public string Documentation { get; set; }
+        public List<string> Tags { get; set; }
+        public string CompositeExpression { get; set; }
+        public string DefaultPopup { get; set; }
+        public string BadgeFile { get; set; }
+        public int BadgeIndex { get; set; }
+        public bool IsUseZeroForNotFound { get; set; }
+        public int NotePriority { get; set; }
+        public int PackID { get; set; }
+        public bool IsActive { get; set; }
+        public bool IsBinary { get; set; }
+        public List<string> LicenseKeys { get; set; }
+        public List<PlayerActionFilterCollection> PreflopActionFilters { get; set; }
+        public List<PlayerActionFilterCollection> FlopActionFilters { get; set; }
+        public List<PlayerActionFilterCollection> TurnActionFilters { get; set; }
+        public List<PlayerActionFilterCollection> RiverActionFilters { get; set; }
+        public List<PreviousPreflopAction> PreviousPreflopactions { get; set; }
+        public int MinimumOccurrences { get; set; }
+        public int MinimumSuccessPercent { get; set; }
+        public List<PartitionRange> PlayerPartitionRanges { get; set; }
+        public List<PartitionRange> AverageStackPartitionRanges { get; set; }
+        public long TotalInstances { get; set; }
+        public long TotalOpportunities { get; set; }
+        public decimal TotalNetBigBlinds { get; set; }
+        public long TotalStrength { get; set; }
+        public int StrengthInstances { get; set; }
+        public List<string> ManuallySetPopups { get; set; }
+        public long TotalRuntime { get; set; }
+        public bool IsComposite { get; set; }
+        public bool IsShowOpportunities { get; set; }
+        public bool IsCyborgNote { get; set; }
+        public bool IsSNGWizard { get; set; }
+        public bool IsGiveNoteToEnemy { get; set; }
+        public bool IsBystanderNote { get; set; }
+        public bool IsShowInNotesPopup { get; set; }
+        public bool IsLogDefinition { get; set; }
+        public bool UseCaddySpark { get; set; }
+        public ReadDescriptionStates State { get; set; }
+
+        public ReadDescription()
+        {
+            ID = Guid.NewGuid();
+            Tags = new List<string>();
+            LicenseKeys = new List<string>();
+            PreflopActionFilters = new List<PlayerActionFilterCollection>();
+            FlopActionFilters = new List<PlayerActionFilterCollection>();
+            TurnActionFilters = new List<PlayerActionFilterCollection>();
+            RiverActionFilters = new List<PlayerActionFilterCollection>();
+            PreviousPreflopactions = new List<PreviousPreflopAction>();
+            PlayerPartitionRanges = new List<PartitionRange>();
+            AverageStackPartitionRanges = new List<PartitionRange>();
+            ManuallySetPopups = new List<string>();
+            TotalInstances = -1;
+            TotalOpportunities = -1;
+            BadgeIndex = -1;
+            IsActive = true;
+        }
+
+        public static List<ReadDescription> LoadReadsFromDirectory(string directory)
+        {
+            throw new NotImplementedException("issue 3: note definitions on disk");
+        }
+
+        public void SaveToFile(string pathWithoutExtension)
+        {
+            throw new NotImplementedException("issue 3: note definitions on disk");
+        }
+
+        public bool GetReadFromHand(PlayerHand ph, List<ColorDefinition> colorDefinitions, List<AbstractPostgre> databases, bool isLogging, out string readStatus, out bool isShowOpportunities, out string guiltyParty, bool isSeek)
+        {
+            throw new NotImplementedException("issue 5: definitions meet hands");
+        }
+    }
+
+    /// <summary>
+    /// One accepted sequence of a player's actions on a street.
+    /// </summary>
+    [Serializable]
+    public class PlayerActionFilterCollection
+    {
+        public string Description { get; set; }
+    }
+
+    /// <summary>
+    /// An action of a player who acted before the note's player preflop.
+    /// </summary>
+    [Serializable]
+    public class PreviousPreflopAction
+    {
+        public bool IsGiveNoteToThisPlayer { get; set; }
+    }
+
+    [Serializable]
+    public class PartitionRange
+    {
+        public int Minimum { get; set; }
+        public int Maximum { get; set; }
+    }
+}
