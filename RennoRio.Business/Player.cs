@@ -6,7 +6,7 @@ namespace RennoRio.Business
     /// <summary>
     /// A player of the host's database, with the notes kept on him.
     /// </summary>
-    public class Player
+    public partial class Player
     {
         private DateTime lastNotesModified;
 
@@ -32,11 +32,6 @@ namespace RennoRio.Business
             DbNotes = new List<NoteDetails>();
             ManualNotes = new List<string>();
             ScatterPoints = new List<ScatterPoint>();
-        }
-
-        public List<PlayerStats> GetAllStats()
-        {
-            throw new NotImplementedException("issue 9: colour rules and player stats");
         }
     }
 

@@ -8,7 +8,7 @@ namespace RennoRio.Business
     /// A note definition: which actions in a hand make a note, and how the note reads.
     /// </summary>
     [Serializable]
-    public class ReadDescription
+    public partial class ReadDescription
     {
         public Guid ID { get; set; }
         public string Name { get; set; }
@@ -81,35 +81,5 @@ namespace RennoRio.Business
         {
             throw new NotImplementedException("issue 3: note definitions on disk");
         }
-
-        public bool GetReadFromHand(PlayerHand ph, List<ColorDefinition> colorDefinitions, List<AbstractPostgre> databases, bool isLogging, out string readStatus, out bool isShowOpportunities, out string guiltyParty, bool isSeek)
-        {
-            throw new NotImplementedException("issue 5: definitions meet hands");
-        }
-    }
-
-    /// <summary>
-    /// One accepted sequence of a player's actions on a street.
-    /// </summary>
-    [Serializable]
-    public class PlayerActionFilterCollection
-    {
-        public string Description { get; set; }
-    }
-
-    /// <summary>
-    /// An action of a player who acted before the note's player preflop.
-    /// </summary>
-    [Serializable]
-    public class PreviousPreflopAction
-    {
-        public bool IsGiveNoteToThisPlayer { get; set; }
-    }
-
-    [Serializable]
-    public class PartitionRange
-    {
-        public int Minimum { get; set; }
-        public int Maximum { get; set; }
     }
 }

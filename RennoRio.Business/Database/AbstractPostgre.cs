@@ -8,7 +8,7 @@ namespace RennoRio.Business.Database
     /// One of the host's PostgreSQL databases: the hands and players the host keeps, and the
     /// notes this library keeps beside them.
     /// </summary>
-    public abstract class AbstractPostgre
+    public abstract partial class AbstractPostgre
     {
         /// <summary>
         /// The last hand ids processed per game and table type.
@@ -106,31 +106,6 @@ namespace RennoRio.Business.Database
         public List<DbHand> GetHands(string handIds, string playerName, string site, string gameType)
         {
             throw new NotImplementedException("issue 6: databases");
-        }
-
-        public DataTable GetSitePlayerRange(Sites site, int start, int count)
-        {
-            throw new NotImplementedException("issue 9: player stats");
-        }
-
-        public int GetSitePlayerCount(Sites site)
-        {
-            throw new NotImplementedException("issue 9: player stats");
-        }
-
-        public DataTable GetPlayerCashStats(string playerName, DateTime from, DateTime to, Sites site)
-        {
-            throw new NotImplementedException("issue 9: player stats");
-        }
-
-        public DataTable GetPlayerTournamentStats(string playerName, DateTime from, DateTime to, Sites site)
-        {
-            throw new NotImplementedException("issue 9: player stats");
-        }
-
-        public List<PlayerStats> GetAggregateStats(List<DataTable> stats)
-        {
-            throw new NotImplementedException("issue 9: player stats");
         }
     }
 
