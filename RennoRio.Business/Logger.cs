@@ -43,12 +43,15 @@ namespace RennoRio.Business
         }
 
         /// <summary>
-        /// Appends what was collected to the log files; the state argument lets a timer call it.
+        /// Appends what was collected to the log files once the output folder is known; the state
+        /// argument lets a timer call it.
         /// </summary>
         public static void FlushLogs(object state)
         {
             lock (lockObj)
             {
+                if (GlobalController.OutputPath == null)
+                    return;
                 try
                 {
                     if (log.Length > 0)
