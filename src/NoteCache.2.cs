@@ -157,10 +157,10 @@ namespace NoteCaddy.Business
                                 currentItem += c;
                             }
                         }
-                        int count = notes.Where(n => n.Definition.Name == currentItem).Count();
+                        int count = notes.Where(n => n.Definition.Name == currentItem.Trim('"')).Count();
                         if (count > 0)
                         {
-                            NoteDetails nd = notes.First(n => n.Definition.Name == currentItem);
+                            NoteDetails nd = notes.First(n => n.Definition.Name == currentItem.Trim('"'));
                             if (nd.ShowOpportunities)
                             {
                                 output += "Replace: NC." + currentItem + " with " + nd.Success + "\r\n";
