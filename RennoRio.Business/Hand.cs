@@ -34,22 +34,61 @@ namespace RennoRio.Business
             BoardTexture = new BoardTexture();
         }
 
+        /// <summary>
+        /// Short below 25 big blinds, Medium below 75, Deep from 75; Unknown for no stack.
+        /// </summary>
         public static StackSizes GetStackSizeGeneralization(decimal stackInBigBlinds)
         {
-            throw new NotImplementedException("issue 4: hand histories");
+            if (stackInBigBlinds <= 0)
+                return StackSizes.Unknown;
+            if (stackInBigBlinds < 25)
+                return StackSizes.Short;
+            return stackInBigBlinds < 75 ? StackSizes.Medium : StackSizes.Deep;
         }
 
         public static string GetStackDescription(StackSizes stackSize)
         {
-            throw new NotImplementedException("issue 4: hand histories");
+            switch (stackSize)
+            {
+                case StackSizes.Short:
+                    return "<25 BB";
+                case StackSizes.Medium:
+                    return "25-75 BB";
+                case StackSizes.Deep:
+                    return "75+ BB";
+                default:
+                    return "? BB";
+            }
         }
 
+        /// <summary>
+        /// A game size, by name or number as the notes table keeps it, in a few words.
+        /// </summary>
         public static string MediumSizeDescription(string gameSize)
         {
-            throw new NotImplementedException("issue 4: hand histories");
+            GameSizes size;
+            if (!Enum.TryParse(gameSize, out size))
+                return gameSize;
+            switch (size)
+            {
+                case GameSizes.HeadsUp:
+                    return "Heads Up";
+                case GameSizes.SixMax:
+                case GameSizes.NoLimit:
+                    return "6 Max";
+                case GameSizes.FullRing:
+                    return "Full Ring";
+                case GameSizes.MultiTable:
+                    return "Any Size";
+                default:
+                    return "Player Range";
+            }
         }
     }
 
+    /// <summary>
+    /// The table a hand was played at.
+    /// </summary>
     public class Table
     {
         public string Name { get; set; }
@@ -161,14 +200,19 @@ namespace RennoRio.Business
     /// </summary>
     public class Cards
     {
+        private readonly int[] cards;
+
         public Cards(string cards)
         {
-            throw new NotImplementedException("issue 4: hand histories");
+            this.cards = HandAnalysis.ParseCards(cards);
         }
 
+        /// <summary>
+        /// Ranks high to low and a suit mark (ds, ss or r), e.g. "AKQJds".
+        /// </summary>
         public string ToShortString()
         {
-            throw new NotImplementedException("issue 4: hand histories");
+            return HandAnalysis.ShortString(cards);
         }
     }
 }
