@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization.Formatters.Binary;
+using System.Xml.Serialization;
 using RennoRio.Business.Database;
 
 namespace RennoRio.Business
@@ -72,14 +75,53 @@ namespace RennoRio.Business
             IsActive = true;
         }
 
+        /// <summary>
+        /// Reads every xml and n2d definition directly in the folder, in file name order; a file
+        /// that does not parse is logged and skipped.
+        /// </summary>
         public static List<ReadDescription> LoadReadsFromDirectory(string directory)
         {
-            throw new NotImplementedException("issue 3: note definitions on disk");
+            List<ReadDescription> definitions = new List<ReadDescription>();
+            if (!Directory.Exists(directory))
+                return definitions;
+
+            List<string> files = new List<string>(Directory.GetFiles(directory, "*.xml"));
+            files.AddRange(Directory.GetFiles(directory, "*.n2d"));
+            files.Sort(StringComparer.OrdinalIgnoreCase);
+
+            XmlSerializer serializer = new XmlSerializer(typeof(ReadDescription));
+            foreach (string file in files)
+            {
+                try
+                {
+                    using (FileStream stream = File.OpenRead(file))
+                    {
+                        if (file.EndsWith(".n2d", StringComparison.OrdinalIgnoreCase))
+                            definitions.Add((ReadDescription)new BinaryFormatter().Deserialize(stream));
+                        else
+                            definitions.Add((ReadDescription)serializer.Deserialize(stream));
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Logger.WriteError("Could not load definition " + file + ": " + ex.Message);
+                }
+            }
+            return definitions;
         }
 
+        /// <summary>
+        /// Writes the definition to the path plus ".n2d" when it is binary, else plus ".xml".
+        /// </summary>
         public void SaveToFile(string pathWithoutExtension)
         {
-            throw new NotImplementedException("issue 3: note definitions on disk");
+            using (FileStream stream = File.Create(pathWithoutExtension + (IsBinary ? ".n2d" : ".xml")))
+            {
+                if (IsBinary)
+                    new BinaryFormatter().Serialize(stream, this);
+                else
+                    new XmlSerializer(typeof(ReadDescription)).Serialize(stream, this);
+            }
         }
     }
 }
