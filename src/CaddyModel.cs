@@ -446,9 +446,8 @@ namespace NoteCaddy.Business {
 					AllNoteDefinitions.Add(active);
 
 					// Categories not yet in OrderedPrefixes are appended to Settings.Groupings and
-					// given rank 0, which sorts them together with any other rank-0 category in
-					// OrderedNoteDefinitions.
-					int counter = 0;
+					// given the next rank, so OrderedNoteDefinitions lists them last.
+					int counter = GlobalController.OrderedPrefixes.Count;
 					IEnumerable<string> existingCategories = GlobalController.OrderedPrefixes.Keys;
 
 					if (existingCategories.Where(p => p == active.Category).Count() == 0) {
@@ -615,7 +614,7 @@ namespace NoteCaddy.Business {
 					foreach (string item in list) {
 						if (!allStatNames.Contains(item) && !hm2StatNames.Contains(item)) {
 							rd.IsActive = false;
-							if (!BrokenNoteDefinitions.Contains(item)) BrokenNoteDefinitions.Add(rd.Name);
+							if (!BrokenNoteDefinitions.Contains(rd.Name)) BrokenNoteDefinitions.Add(rd.Name);
 							InactiveNoteDefinitions.Add(rd);
 							break;
 						}
@@ -908,10 +907,8 @@ namespace NoteCaddy.Business {
 
 				// Definitions with other names are re-saved to disk.
 				if (!rd.Name.In(originalName, definition.Name)) {
-					if (!DefinitionPath.ToLower().In("", "c:\\", "d:\\")) {
-						rd.SaveToFile(DefinitionPath + "\\" + rd.Name);
-						continue;
-					}
+					if (!DefinitionPath.ToLower().In("", "c:\\", "d:\\")) rd.SaveToFile(DefinitionPath + "\\" + rd.Name);
+					continue;
 				}
 
 				// A slot holding a different object with the old or new name is replaced by this
