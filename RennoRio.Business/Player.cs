@@ -9,6 +9,7 @@ namespace RennoRio.Business
     public partial class Player
     {
         private DateTime lastNotesModified;
+        private DateTime lastScatterModified;
 
         public int Id { get; set; }
         public string Name { get; set; }
@@ -18,12 +19,38 @@ namespace RennoRio.Business
         public List<NoteDetails> DbNotes { get; set; }
         public List<string> ManualNotes { get; set; }
         public List<ScatterPoint> ScatterPoints { get; set; }
-        public DateTime LastScatterModified { get; set; }
 
+        /// <summary>
+        /// The database the player was read from; null for a player only seen in a hand.
+        /// </summary>
+        internal Database.AbstractPostgre Database { get; set; }
+
+        /// <summary>
+        /// Setting it marks the player for his database's next ProcessPendingInserts.
+        /// </summary>
         public DateTime LastNotesModified
         {
             get { return lastNotesModified; }
-            set { lastNotesModified = value; }
+            set
+            {
+                lastNotesModified = value;
+                if (Database != null)
+                    Database.MarkPending(this);
+            }
+        }
+
+        /// <summary>
+        /// Setting it marks the player, so that his new ScatterPoints are written.
+        /// </summary>
+        public DateTime LastScatterModified
+        {
+            get { return lastScatterModified; }
+            set
+            {
+                lastScatterModified = value;
+                if (Database != null)
+                    Database.MarkPending(this);
+            }
         }
 
         public Player()
@@ -55,23 +82,64 @@ namespace RennoRio.Business
     }
 
     /// <summary>
-    /// Players read from the databases, cached by site and name and by database and id.
+    /// Players read from the databases, cached by database and site and name and by database
+    /// and id.
     /// </summary>
     public class PlayerLibrary
     {
+        private readonly Dictionary<Database.AbstractPostgre, Dictionary<string, Player>> byName = new Dictionary<Database.AbstractPostgre, Dictionary<string, Player>>();
+        private readonly Dictionary<Database.AbstractPostgre, Dictionary<int, Player>> byId = new Dictionary<Database.AbstractPostgre, Dictionary<int, Player>>();
+
         public void Clear()
         {
-            throw new NotImplementedException("issue 6: databases");
+            lock (byId)
+            {
+                byName.Clear();
+                byId.Clear();
+            }
         }
 
+        /// <summary>
+        /// The player with that id in the database; null when its players table lacks him.
+        /// </summary>
         public Player GetPlayer(int playerId, Database.AbstractPostgre db)
         {
-            throw new NotImplementedException("issue 6: databases");
+            lock (byId)
+            {
+                Player player;
+                if (byId.ContainsKey(db) && byId[db].TryGetValue(playerId, out player))
+                    return player;
+                return Add(db.LoadPlayer(null, Sites.None, playerId), db);
+            }
         }
 
+        /// <summary>
+        /// The player with that name on that site in the database; null when its players table
+        /// lacks him.
+        /// </summary>
         public Player GetPlayer(string playerName, Sites site, Database.AbstractPostgre db)
         {
-            throw new NotImplementedException("issue 6: databases");
+            lock (byId)
+            {
+                Player player;
+                if (byName.ContainsKey(db) && byName[db].TryGetValue(site + "\t" + playerName, out player))
+                    return player;
+                return Add(db.LoadPlayer(playerName, site, 0), db);
+            }
+        }
+
+        private Player Add(Player player, Database.AbstractPostgre db)
+        {
+            if (player == null)
+                return null;
+            if (!byId.ContainsKey(db))
+            {
+                byId.Add(db, new Dictionary<int, Player>());
+                byName.Add(db, new Dictionary<string, Player>());
+            }
+            byId[db][player.Id] = player;
+            byName[db][player.Site + "\t" + player.Name] = player;
+            return player;
         }
     }
 }
