@@ -43,7 +43,7 @@ namespace NoteCaddy.Business
                         a => a.n.Opportunities).ThenBy(
                         a => a.n.Text).ThenBy(
                         a => -Math.Abs(a.n.Deviation)).Select(a => a.n));
-                case "priority;opportunities;alphabetical;relevance;":
+                case "priority;opportunities;relevance;alphabetical":
                     return new List<NoteDetails>(notes.Join(GlobalController.OrderedPrefixes,
                         n => n.Prefix,
                         g => g.Key,
