@@ -186,7 +186,7 @@ Seat 2: Hero (big blind) collected ($0.10)
                 e.ReturnedValue = 25.5m;
             };
 
-            List<NoteDetails> notes = Ask(model, "");
+            List<NoteDetails> notes = model.PlayerNotes.GetCaddyNotesImmediately(store.Db.Database.DbName, Id("Villain"), "Holdem NL", 6, "", false, false, true, true, 0, 9999, "Gamma");
 
             Assert.Equal("Loose,Opens,Limps,Folds,Deep,Critical", Names(notes));
             Assert.Equal(1, notes[0].ExpressionResult);
