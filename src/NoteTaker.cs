@@ -92,7 +92,7 @@ namespace NoteCaddy.Business
             Logger.WriteLog("starting database note creation with: " + noteDefinitions.Count + " definitions", false);  
 
             requestPersist += NoteTaker_requestPersist;
-            noPermissions += NoteTaker_noPermissions;
+            base.noPermissions += NoteTaker_noPermissions;
 
             this.isUpdateLastHandsProcessed = isUpdateLastHandsProcessed;
         }
@@ -129,7 +129,7 @@ namespace NoteCaddy.Business
             Logger.WriteLog("starting file note creation with: " + noteDefinitions.Count + " definitions", false);
 
             requestPersist += NoteTaker_requestPersist;
-            noPermissions += NoteTaker_noPermissions;
+            base.noPermissions += NoteTaker_noPermissions;
             handProcessed += NoteTaker_handProcessed;
         }
 
