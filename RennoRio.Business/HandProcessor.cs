@@ -180,7 +180,7 @@ namespace RennoRio.Business
                 while (!isStopping)
                 {
                     WaitWhilePaused();
-                    List<DbHand> batch = CurrentDatabase.GetHandsToProcess(CurrentHoldemCash, CurrentHoldemTournament, CurrentOmahaCash, CurrentOmahaTournament, BatchSize);
+                    List<StreamedHand> batch = CurrentDatabase.GetHandsToProcess(CurrentHoldemCash, CurrentHoldemTournament, CurrentOmahaCash, CurrentOmahaTournament, BatchSize);
                     if (Streamer.State == StreamStates.StartingUp || batch.Count > 0)
                         Streamer.TotalHands = Streamer.TotalProcessed + CurrentDatabase.CountHandsToProcess(CurrentHoldemCash, CurrentHoldemTournament, CurrentOmahaCash, CurrentOmahaTournament);
                     Streamer.State = StreamStates.Processing;
@@ -190,7 +190,7 @@ namespace RennoRio.Business
                         ProcessBatch(batch.Where(IsAllowed).Select(h => new WorkItem { Row = h, Text = h.HandHistory }).ToList(), batch.Count - batch.Count(IsAllowed));
                         if (isStopping)
                             break;
-                        foreach (DbHand hand in batch)
+                        foreach (StreamedHand hand in batch)
                             Advance(hand);
                         OnRequestPersist();
                         continue;
@@ -300,7 +300,7 @@ namespace RennoRio.Business
         /// Hold'em and Omaha as their settings say; table type, site, stakes and dates only when
         /// the filters are on.
         /// </summary>
-        private bool IsAllowed(DbHand hand)
+        private bool IsAllowed(StreamedHand hand)
         {
             if (hand.GameType == GameTypes.Holdem ? !isProcessHoldem : !isProcessOmaha)
                 return false;
@@ -315,7 +315,7 @@ namespace RennoRio.Business
             return hand.Time >= minimumDate && hand.Time <= maximumDate;
         }
 
-        private void Advance(DbHand hand)
+        private void Advance(StreamedHand hand)
         {
             if (hand.GameType == GameTypes.Holdem && hand.TableType == TableTypes.Cash)
                 CurrentHoldemCash = Math.Max(CurrentHoldemCash, hand.ID);
@@ -333,7 +333,7 @@ namespace RennoRio.Business
     /// </summary>
     internal class WorkItem
     {
-        public DbHand Row { get; set; }
+        public StreamedHand Row { get; set; }
         public string Text { get; set; }
         public Hand Hand { get; set; }
     }
