@@ -113,6 +113,14 @@ namespace NoteCaddy.Business
 		{
 			try
 			{
+				// Each popup is a plain file in the popups folder, listing its definitions by name, one a line.
+				if (string.IsNullOrEmpty(definition.DefaultPopup) || string.IsNullOrEmpty(GlobalController.HemPopupsLocation)) return;
+
+				string popupFile = Path.Combine(GlobalController.HemPopupsLocation, definition.DefaultPopup + ".txt");
+				if (!File.Exists(popupFile) || !File.ReadAllLines(popupFile).Contains(definition.Name))
+				{
+					File.AppendAllText(popupFile, definition.Name + Environment.NewLine);
+				}
 			}
 			catch (System.Exception)
 			{
