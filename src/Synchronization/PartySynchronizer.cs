@@ -9,7 +9,7 @@ namespace NoteCaddy.Business.Synchronization
     {
         private PartyNotes pNotes;
 
-        public PartySynchronizer(List<AbstractPostgre> databases, string notesFile, bool isConsolidatePt3Notes, List<string> groupings, bool isOrder, bool isShowPercentages, bool isLogging, bool isSeparateGroupsWithSpace,
+        public PartySynchronizer(List<AbstractPostgre> databases, string notesFile, bool isConsolidatePt3Notes, List<string> groupings, bool isShowPercentages, bool isOrder, bool isLogging, bool isSeparateGroupsWithSpace,
             bool isCaddyToClient, bool isClientToManual, bool isManualToClient)
             : base(databases, notesFile, isConsolidatePt3Notes, groupings, isOrder, isShowPercentages, isLogging, isSeparateGroupsWithSpace, isCaddyToClient, isClientToManual, isManualToClient)
         {
