@@ -57,7 +57,7 @@ namespace NoteCaddy.Business.Synchronization
                         if (line.Contains(".class."))
                             player.Class = value;
                         else if (line.Contains(".notes."))
-                            player.Notes = value;
+                            player.Notes = value.Replace("\\n", "\n"); // line breaks stand as \n in the file (OnGameSynchronizer writes them so)
                         else if (line.Contains(".timestamp."))
                             player.TimeStamp = value;
                     }
