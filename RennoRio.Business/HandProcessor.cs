@@ -259,6 +259,13 @@ namespace RennoRio.Business
                 WaitWhilePaused();
                 if (isStopping)
                     return;
+                // Counted before it is handed on, so that the last hand of a stream is handed on
+                // at 100 percent.
+                Interlocked.Increment(ref processedInBatch);
+                lock (Streamer)
+                {
+                    Streamer.TotalProcessed++;
+                }
                 try
                 {
                     Hand hand = item.Hand;
@@ -274,11 +281,6 @@ namespace RennoRio.Business
                 catch (Exception ex)
                 {
                     FireError(ex, item.Text);
-                }
-                Interlocked.Increment(ref processedInBatch);
-                lock (Streamer)
-                {
-                    Streamer.TotalProcessed++;
                 }
             }
         }
