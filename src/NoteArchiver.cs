@@ -37,7 +37,7 @@ namespace NoteCaddy.Business
 
                 int percentage;
 
-                if (db.GetType() != typeof(Hm2Postgre))
+                if (db.GetType() == typeof(Hm2Postgre))
                 {
                     DataTable notes = db.GetNoteSummary();
                     int curn = 0;

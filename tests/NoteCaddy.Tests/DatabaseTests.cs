@@ -250,6 +250,8 @@ Seat 3: Carol (small blind) folded before Flop
             finally
             {
                 File.Delete(file);
+                if (!Directory.EnumerateFileSystemEntries(Path.GetDirectoryName(file)).Any())
+                    Directory.Delete(Path.GetDirectoryName(file));
             }
         }
 
