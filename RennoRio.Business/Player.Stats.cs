@@ -5,9 +5,13 @@ namespace RennoRio.Business
 {
     public partial class Player
     {
+        /// <summary>
+        /// The player's stats per game type and size from his cash and tournament hands on his
+        /// site in every database of GlobalController.Databases.
+        /// </summary>
         public List<PlayerStats> GetAllStats()
         {
-            throw new NotImplementedException("issue 9: colour rules and player stats");
+            return CacheManager.ReadStats(Name, GlobalController.Databases, Site, true, true);
         }
     }
 }
