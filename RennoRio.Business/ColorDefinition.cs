@@ -124,7 +124,7 @@ namespace RennoRio.Business
                 {
                     continue;
                 }
-                NoteDetails note = player.DbNotes.FirstOrDefault(n => n.Definition != null && n.Definition.ID == definitionID);
+                NoteDetails note = player.DbNotes.FirstOrDefault(n => n.ReadID == definitionID.ToString());
                 if (note != null)
                 {
                     return note;
