@@ -145,7 +145,8 @@ namespace RennoRio.Business
     }
 
     /// <summary>
-    /// A note definition that a colour rule requires of the player.
+    /// A note definition that a colour rule requires of the player, with the range of instances
+    /// his note of it must have.
     /// </summary>
     public class ReadRangeHolder
     {
@@ -157,7 +158,6 @@ namespace RennoRio.Business
     /// <summary>
     /// The colour rules of one file.
     /// </summary>
-
     public class ColorManager
     {
         public List<ColorDefinition> Definitions { get; set; }

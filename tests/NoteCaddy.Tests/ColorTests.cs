@@ -223,6 +223,26 @@ Seat 3: Cleo (button) folded before Flop
         }
 
         [Fact]
+        public void StatsAskedFromATableComeFromTheCacheUntilTheNoteCacheRefreshesThem()
+        {
+            ImportHands();
+            CaddyModel model = ModelWithRules();
+            model.Databases = new List<AbstractPostgre> { db.Database };
+            Player bert = GlobalController.PlayerLibrary.GetPlayer("Bert", Sites.PokerStars, db.Database);
+
+            List<PlayerStats> first = CacheManager.GetPlayerStats(bert, model.Databases, Sites.PokerStars, true, false, true, false);
+            Assert.Equal(new[] { 100m, 0m, 3m }, new[] { first.Single().Vpip, first.Single().BetRaisePre, first.Single().VpipSample });
+            Assert.Same(first, CacheManager.GetPlayerStats(bert, model.Databases, Sites.PokerStars, true, false, false, true));
+            Assert.Contains("Bert", CacheManager.PlayersForRefresh);
+
+            model.PlayerNotes.NoteCache.GetPlayerNotes(bert.Id, db.Database, "Holdem", 6, "", true, false, true, true, 0, 9999, "", true);
+            Assert.DoesNotContain("Bert", CacheManager.PlayersForRefresh);
+            List<PlayerStats> refreshed = CacheManager.GetPlayerStats(bert, model.Databases, Sites.PokerStars, true, false, false, false);
+            Assert.NotSame(first, refreshed);
+            Assert.Equal(-1000m / 3, refreshed.Single().WinRate);
+        }
+
+        [Fact]
         public void PlayerBadgesComeFromBadgeNotesAndMetColourRulesFilteredByPrefix()
         {
             ImportHands();
