@@ -119,6 +119,7 @@ Seat 2: Hero (big blind) collected ($0.10)
         private CaddyModel Model()
         {
             string folder = ModelBehindGate.NewFolder();
+            GlobalController.OrderedPrefixes = null; // the settings written on first run rank M;PF;F;T;R
             CaddyModel model = ModelBehindGate.Create(Path.Combine(folder, "NoteCaddyDefinitions"), folder, true);
             models.Add(model);
             // the order whose truncation case was mislabelled
@@ -176,6 +177,7 @@ Seat 2: Hero (big blind) collected ($0.10)
         public void CompositeNotesUseOtherNotesAndTheHostsStatsAndAreDroppedWhenAStatIsNotFound()
         {
             CaddyModel model = Model();
+            model.PlayerNotes.NoteCache.IsRunning = false; // no refresh in the background
             model.ActiveNoteDefinitions.Add(new ReadDescription { Name = "Loose", Category = "M", Output = "loose", IsComposite = true, CompositeExpression = "NC.Opens < NC.Folds && HEM.Went_to_SD > 20" });
             model.ActiveNoteDefinitions.Add(new ReadDescription { Name = "Unknown", Category = "M", Output = "unknown", IsComposite = true, CompositeExpression = "HEM.Cold_Call > 1" });
             List<string> asked = new List<string>();
