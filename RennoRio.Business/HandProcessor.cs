@@ -187,7 +187,8 @@ namespace RennoRio.Business
 
                     if (batch.Count > 0)
                     {
-                        ProcessBatch(batch.Where(IsAllowed).Select(h => new WorkItem { Row = h, Text = h.HandHistory }).ToList(), batch.Count - batch.Count(IsAllowed));
+                        List<WorkItem> allowed = batch.Where(IsAllowed).Select(h => new WorkItem { Row = h, Text = h.HandHistory }).ToList();
+                        ProcessBatch(allowed, batch.Count - allowed.Count);
                         if (isStopping)
                             break;
                         foreach (StreamedHand hand in batch)
