@@ -44,10 +44,8 @@ namespace RennoRio.Business.Database
 
         internal long CountHandsToProcess(long holdemCash, long holdemTournament, long omahaCash, long omahaTournament)
         {
-            using (NpgsqlConnection connection = Open())
-            using (NpgsqlCommand command = Command(connection, "SELECT count(*)" + HandsAfterLastProcessed,
-                "hc", holdemCash, "ht", holdemTournament, "oc", omahaCash, "ot", omahaTournament))
-                return (long)command.ExecuteScalar();
+            return (long)Query("SELECT count(*)" + HandsAfterLastProcessed,
+                "hc", holdemCash, "ht", holdemTournament, "oc", omahaCash, "ot", omahaTournament).Rows[0][0];
         }
     }
 
