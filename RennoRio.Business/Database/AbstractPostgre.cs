@@ -87,7 +87,8 @@ namespace RennoRio.Business.Database
 
         /// <summary>
         /// The database dbName names, or else every database on the server that holds the host's
-        /// tables (players and hands); an unreachable server gives an empty list and a logged error.
+        /// tables (players and hands), each with the library's own tables (CheckDatabase); an
+        /// unreachable server gives an empty list and a logged error.
         /// </summary>
         public static List<AbstractPostgre> GetDatabases(string serverName, int port, string userName, string password, string dbName, bool isLogging)
         {
@@ -114,6 +115,8 @@ namespace RennoRio.Business.Database
                 foreach (string name in names)
                 {
                     builder.Database = name;
+                    NpgsqlConnectionStringBuilder pooled = new NpgsqlConnectionStringBuilder(builder.ConnectionString) { Pooling = true };
+                    Hm2Postgre database = new Hm2Postgre { Name = name, DbName = name, ConnectionString = pooled.ConnectionString };
                     try
                     {
                         using (NpgsqlConnection connection = new NpgsqlConnection(builder.ConnectionString))
@@ -123,14 +126,14 @@ namespace RennoRio.Business.Database
                                 if (!(bool)command.ExecuteScalar() && string.IsNullOrEmpty(dbName))
                                     continue;
                         }
+                        database.CheckDatabase();
                     }
                     catch (NpgsqlException ex)
                     {
                         Logger.WriteError("opening database " + name + " on " + serverName + ":" + port + ": " + ex.Message);
                         continue;
                     }
-                    NpgsqlConnectionStringBuilder pooled = new NpgsqlConnectionStringBuilder(builder.ConnectionString) { Pooling = true };
-                    result.Add(new Hm2Postgre { Name = name, DbName = name, ConnectionString = pooled.ConnectionString });
+                    result.Add(database);
                     if (isLogging)
                         Logger.WriteLog("found database " + name);
                 }

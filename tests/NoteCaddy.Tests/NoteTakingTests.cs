@@ -156,7 +156,7 @@ namespace NoteCaddy.Tests
         }
 
         [Fact]
-        public void TaskNoteTakerOnAFolderOfHandHistoriesWritesNotesToTheFirstDatabase()
+        public void TaskNoteTakerOnAFolderOfHandHistoriesWritesNotesToAFreshFirstDatabaseThatResetNotesClears()
         {
             db.Import(Hand(3031));
             Model(false);
@@ -170,6 +170,9 @@ namespace NoteCaddy.Tests
             WaitFor(() => Note("bob", "opens") != null && Note("bob", "opens").Instances == 2);
             Assert.Equal(2, task.TotalProcessed);
             Assert.Equal(0, LastHoldemCash());
+
+            model.ResetNotes(null);
+            Assert.Null(Note("bob", "opens"));
         }
 
         [Fact]

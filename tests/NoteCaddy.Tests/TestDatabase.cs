@@ -8,7 +8,7 @@ namespace NoteCaddy.Tests
 {
     /// <summary>
     /// A PostgreSQL database of its own for one test (server from the NOTECADDY_PG_* variables):
-    /// created with the host's tables (stubs/HostDatabase.cs) and the library's own, filled through
+    /// created with the host's tables (stubs/HostDatabase.cs), filled through
     /// the stand-in import, dropped on Dispose.
     /// </summary>
     public sealed class TestDatabase : IDisposable
@@ -21,7 +21,8 @@ namespace NoteCaddy.Tests
         public string Name { get; private set; }
 
         /// <summary>
-        /// The database as the library finds it (GetDatabases with its name), its tables checked.
+        /// The database as the library finds it (GetDatabases with its name, which adds the
+        /// library's own tables).
         /// </summary>
         public Hm2Postgre Database { get; private set; }
 
@@ -31,7 +32,6 @@ namespace NoteCaddy.Tests
             Execute(ConnectionString("postgres"), "CREATE DATABASE " + Name);
             HostDatabase.CreateTables(ConnectionString(Name));
             Database = (Hm2Postgre)AbstractPostgre.GetDatabases(Host, Port, User, Password, Name, false)[0];
-            Database.CheckDatabase();
         }
 
         /// <summary>
