@@ -498,13 +498,16 @@ namespace RennoRio.Business.Database
         }
 
         /// <summary>
-        /// Every player's note text per game type and size: player_id, playername, note, icon_id,
-        /// date_note, gametype, gamesize.
+        /// Every player's note text per game type and size, and the host's manual notes of each
+        /// player as a row of their own (no game type and size, one note a line): player_id,
+        /// playername, note, icon_id, date_note, gametype, gamesize.
         /// </summary>
         public DataTable GetNoteSummary()
         {
             return Query("SELECT t.player_id, p.playername, t.note, t.icon_id, t.date_note, t.gametype, t.gamesize FROM nc_note_texts t " +
-                         "JOIN players p ON p.player_id = t.player_id ORDER BY p.playername, t.gametype, t.gamesize");
+                         "JOIN players p ON p.player_id = t.player_id UNION ALL " +
+                         "SELECT m.player_id, p.playername, m.note, NULL, NULL, NULL, NULL FROM player_manual_notes m " +
+                         "JOIN players p ON p.player_id = m.player_id ORDER BY playername, gametype NULLS FIRST, gamesize");
         }
 
         /// <summary>

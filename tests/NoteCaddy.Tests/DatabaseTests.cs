@@ -210,24 +210,34 @@ Seat 3: Carol (small blind) folded before Flop
         }
 
         [Fact]
-        public void ExporterListsEachPlayersNotesWithGameTypeAndSize()
+        public void ExporterListsEachPlayersNotesWithGameTypeAndSizeAndTheHostsManualNotesWhenAsked()
         {
             StoreNotes();
-            string cwd = Environment.CurrentDirectory;
-            Environment.CurrentDirectory = folder;
-            try
+            db.Database.SetPlayerManualNotes(GlobalController.PlayerLibrary.GetPlayer("Bob", Sites.PokerStars, db.Database).Id, new List<string> { "calls too much" });
+            Func<bool, string[]> export = includeManual =>
             {
-                Run(new NoteExporter(new List<AbstractPostgre> { db.Database }, false));
-            }
-            finally
-            {
-                Environment.CurrentDirectory = cwd;
-            }
+                string cwd = Environment.CurrentDirectory;
+                Environment.CurrentDirectory = folder;
+                try
+                {
+                    Run(new NoteExporter(new List<AbstractPostgre> { db.Database }, includeManual));
+                }
+                finally
+                {
+                    Environment.CurrentDirectory = cwd;
+                }
+                return File.ReadAllLines(Path.Combine(folder, "NOTES_EXPORT.txt"));
+            };
 
-            string[] lines = File.ReadAllLines(Path.Combine(folder, "NOTES_EXPORT.txt"));
+            string[] lines = export(false);
             string size = "[Holdem " + Hand.MediumSizeDescription("SixMax") + "]";
             Assert.Contains(lines, l => l.StartsWith("Alice:") && l.Contains("PF: Opens (1/2)") && l.EndsWith(size));
             Assert.Contains(lines, l => l.StartsWith("Alice:") && l.Contains("F: C-bets (1/1)") && l.EndsWith(size));
+            Assert.Contains(lines, l => l.StartsWith("Bob:") && l.Contains("PF: Opens (1/1)"));
+            Assert.DoesNotContain(lines, l => l.Contains("calls too much"));
+
+            lines = export(true);
+            Assert.Contains(lines, l => l.StartsWith("Bob:") && l.Contains("calls too much"));
             Assert.Contains(lines, l => l.StartsWith("Bob:") && l.Contains("PF: Opens (1/1)"));
         }
 
@@ -235,6 +245,8 @@ Seat 3: Carol (small blind) folded before Flop
         public void ArchiverSavesEveryPlayersNotesThatLoadReadsBack()
         {
             StoreNotes();
+            int bob = GlobalController.PlayerLibrary.GetPlayer("Bob", Sites.PokerStars, db.Database).Id;
+            db.Database.SetPlayerManualNotes(bob, new List<string> { "calls too much" });
             string file = Path.Combine(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName), "safepoints",
                 "" + DateTime.Now.Year + DateTime.Now.Month + DateTime.Now.Day + ".xml");
             try
@@ -245,7 +257,8 @@ Seat 3: Carol (small blind) folded before Flop
                 Assert.Equal(db.Name, saved.Name);
                 int alice = GlobalController.PlayerLibrary.GetPlayer("Alice", Sites.PokerStars, db.Database).Id;
                 Assert.Equal("PF: Opens (1/2)\nF: C-bets (1/1)", saved.ExportedNotes.Single(n => n.PlayerID == alice).Text.Replace("\r", ""));
-                Assert.Equal(2, saved.ExportedNotes.Count);
+                Assert.Equal("calls too much", saved.ExportedNotes.Single(n => n.PlayerID == bob && !n.Text.Contains("(")).Text);
+                Assert.Equal(3, saved.ExportedNotes.Count);
             }
             finally
             {
