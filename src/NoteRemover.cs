@@ -53,9 +53,8 @@ namespace NoteCaddy.Business
                             return;
 
 
-                        if (p.DbNotes.Where(n => n.ReadID == Definition.ID.ToString()).Count() > 0)
+                        foreach (NoteDetails noteDetails in p.DbNotes.Where(n => n.ReadID == Definition.ID.ToString()))
                         {
-                            NoteDetails noteDetails = p.DbNotes.Where(n => n.ReadID == Definition.ID.ToString()).First();
                             Logger.WriteLog("loaded player notes: " + p.Name, false);
                             noteDetails.IsMarkedForDeath = true;
                             p.LastNotesModified = DateTime.Now;

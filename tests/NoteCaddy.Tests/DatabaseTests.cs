@@ -269,16 +269,21 @@ Seat 3: Carol (small blind) folded before Flop
         }
 
         [Fact]
-        public void RemoverDeletesTheDefinitionsNotesAndLowersItsTotals()
+        public void RemoverDeletesTheDefinitionsNotesInEveryGameSizeAndLowersItsTotals()
         {
             StoreNotes();
+            NoteDetails fullRing = Note(opens, 1, HandId(200000000001));
+            fullRing.GameSize = GameSizes.FullRing;
+            db.Database.PersistRead(new Player { Name = "Alice", Site = Sites.PokerStars }, Sites.PokerStars, fullRing, false);
+            db.Database.ProcessPendingInserts(false);
+            GlobalController.PlayerLibrary = new PlayerLibrary();
             opens.TotalInstances = 5;
             opens.TotalOpportunities = 9;
             opens.State = ReadDescriptionStates.Unchecked;
 
             Run(new NoteRemover(null, new List<AbstractPostgre> { db.Database }, opens, false, false, false));
 
-            Assert.Equal(new long[] { 3, 6 }, new[] { opens.TotalInstances, opens.TotalOpportunities });
+            Assert.Equal(new long[] { 2, 5 }, new[] { opens.TotalInstances, opens.TotalOpportunities });
             Assert.Equal(ReadDescriptionStates.Original, opens.State);
             List<Player> players = db.Database.GetPlayersWithNotes();
             Assert.Equal(new[] { "Alice" }, players.Select(p => p.Name));
