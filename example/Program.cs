@@ -37,12 +37,7 @@ namespace NoteCaddy.Example
             model.licenseRequested += (s, e) => e.LicenseKey = licenseKey;
             model.statsTypesRequested += (s, e) => e.Stats = new List<HM2Stat>();
             model.requestStatValue += (s, e) => e.IsFound = false;
-            model.handProcessed += (s, e) =>
-            {
-                Console.WriteLine("hand processed: " + e.Hand.HandNumber + ", " + e.Notes.Count + " notes");
-                foreach (NoteDetails note in e.Notes)
-                    Console.WriteLine("  " + note.PlayerName + ": " + note.Text);
-            };
+            model.handProcessed += (s, e) => Console.WriteLine("hand processed: " + e.Hand.HandNumber);
             model.noteProcessStarted += (s, e) => Console.WriteLine("note taking started");
             model.handProcessingStopped += (s, e) => Console.WriteLine("hand processing stopped");
             model.globalLogRequested += (s, e) => Console.WriteLine("log: " + e.Message);
