@@ -248,8 +248,8 @@ namespace NoteCaddy.Business {
 
 		#region Private Sync Objects
 		/// <summary>
-		/// loadLock serialises definition reloads; lockStart makes sure that overlapping starts
-		/// build only one NoteTaker.
+		/// loadLock serialises definition reloads and sequence rebuilds; lockStart makes sure that
+		/// overlapping starts build only one NoteTaker.
 		/// </summary>
 		private object borgLock = new object();
 		private object loadLock = new object();
@@ -538,34 +538,38 @@ namespace NoteCaddy.Business {
 		/// definition order.
 		/// </summary>
 		private void LoadGlobalSequences(object o) {
-			IsGlobalSequencesLoaded = false;
+			// loadLock keeps reloads and other rebuilds out while this runs; the definitions are read
+			// from a copy, so a save that changes AllNoteDefinitions meanwhile does not break the loop.
+			lock (loadLock) {
+				IsGlobalSequencesLoaded = false;
 
-			// The new lists are assigned before they are filled, so readers can see partly filled
-			// lists while the flag is false.
-			FlopGlobalSequences = new List<PlayerActionFilterCollection>();
-			PreflopGlobalSequences = new List<PlayerActionFilterCollection>();
-			TurnGlobalSequences = new List<PlayerActionFilterCollection>();
-			RiverGlobalSequences = new List<PlayerActionFilterCollection>();
+				// The new lists are assigned before they are filled, so readers can see partly filled
+				// lists while the flag is false.
+				FlopGlobalSequences = new List<PlayerActionFilterCollection>();
+				PreflopGlobalSequences = new List<PlayerActionFilterCollection>();
+				TurnGlobalSequences = new List<PlayerActionFilterCollection>();
+				RiverGlobalSequences = new List<PlayerActionFilterCollection>();
 
-			foreach (ReadDescription rd in AllNoteDefinitions) {
-				foreach (PlayerActionFilterCollection pafc in rd.PreflopActionFilters) {
-					if (PreflopGlobalSequences.Where(s => s.Description == pafc.Description).Count() == 0) PreflopGlobalSequences.Add(pafc);
+				foreach (ReadDescription rd in AllNoteDefinitions.ToList()) {
+					foreach (PlayerActionFilterCollection pafc in rd.PreflopActionFilters) {
+						if (PreflopGlobalSequences.Where(s => s.Description == pafc.Description).Count() == 0) PreflopGlobalSequences.Add(pafc);
+					}
+
+					foreach (PlayerActionFilterCollection pafc in rd.FlopActionFilters) {
+						if (FlopGlobalSequences.Where(s => s.Description == pafc.Description).Count() == 0) FlopGlobalSequences.Add(pafc);
+					}
+
+					foreach (PlayerActionFilterCollection pafc in rd.TurnActionFilters) {
+						if (TurnGlobalSequences.Where(s => s.Description == pafc.Description).Count() == 0) TurnGlobalSequences.Add(pafc);
+					}
+
+					foreach (PlayerActionFilterCollection pafc in rd.RiverActionFilters) {
+						if (RiverGlobalSequences.Where(s => s.Description == pafc.Description).Count() == 0) RiverGlobalSequences.Add(pafc);
+					}
 				}
 
-				foreach (PlayerActionFilterCollection pafc in rd.FlopActionFilters) {
-					if (FlopGlobalSequences.Where(s => s.Description == pafc.Description).Count() == 0) FlopGlobalSequences.Add(pafc);
-				}
-
-				foreach (PlayerActionFilterCollection pafc in rd.TurnActionFilters) {
-					if (TurnGlobalSequences.Where(s => s.Description == pafc.Description).Count() == 0) TurnGlobalSequences.Add(pafc);
-				}
-
-				foreach (PlayerActionFilterCollection pafc in rd.RiverActionFilters) {
-					if (RiverGlobalSequences.Where(s => s.Description == pafc.Description).Count() == 0) RiverGlobalSequences.Add(pafc);
-				}
+				IsGlobalSequencesLoaded = true;
 			}
-
-			IsGlobalSequencesLoaded = true;
 		}
 
 

@@ -272,6 +272,33 @@ namespace NoteCaddy.Tests
             Assert.Equal(new[] { "r1" }, model.RiverGlobalSequences.Select(s => s.Description));
         }
 
+        [Fact]
+        public void ASaveWhileTheSequencesAreRebuiltLeavesTheRebuildWhole()
+        {
+            CaddyModel model = Model(false);
+            for (int i = 0; i < 300; i++)
+            {
+                ReadDescription d = new ReadDescription { Name = "D" + i, Category = "PF" };
+                Filters(d.PreflopActionFilters, Enumerable.Range(0, 15).Select(k => i + "_" + k).ToArray());
+                model.AllNoteDefinitions.Add(d);
+            }
+            List<PlayerActionFilterCollection> old = model.PreflopGlobalSequences;
+            Exception error = null;
+            Thread rebuild = new Thread(() =>
+            {
+                try { typeof(CaddyModel).GetMethod("LoadGlobalSequences", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(model, new object[] { null }); }
+                catch (Exception e) { error = e; }
+            });
+
+            rebuild.Start();
+            while (rebuild.IsAlive && (model.PreflopGlobalSequences == old || model.PreflopGlobalSequences.Count == 0))
+                Thread.Sleep(1);
+            model.SaveDefinition(new ReadDescription { Name = "N", Category = "T" }, "");
+            rebuild.Join();
+            Assert.Null(error);
+            Assert.Equal(4500, model.PreflopGlobalSequences.Count);
+        }
+
         private ReadDescription Write(string name, string category, Action<ReadDescription> set = null)
         {
             ReadDescription d = new ReadDescription { Name = name, Category = category };
