@@ -788,6 +788,9 @@ namespace NoteCaddy.Business
 
         public static CaddySettings Load()
         {
+            if (GlobalController.OutputPath == null)
+                GlobalController.OutputPath = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+
             return Load(GlobalController.OutputPath + "\\CaddySettings.xml");
         }
 
