@@ -900,8 +900,16 @@ namespace NoteCaddy.Business
                 }
                 return caddySettings;
             }
-            catch
+            catch (Exception exc)
             {
+                // The defaults below are saved over the file, so a file that could not be read is
+                // reported and kept beside it.
+                if (File.Exists(file))
+                {
+                    Logger.WriteError("error loading settings, defaults used and the file kept as " + file + ".bak: " + exc.Message);
+                    File.Copy(file, file + ".bak", true);
+                }
+
                 GlobalController.MaximumCachedPlayers = 10000;
                 GlobalController.TargetLogPlayer = "";
                 GlobalController.MinimumOpportunitiesForDeviation = 5;

@@ -34,6 +34,24 @@ namespace NoteCaddy.Tests
         }
 
         [Fact]
+        public void ASettingsFileThatCannotBeReadIsReportedAndKept()
+        {
+            string folder = ModelBehindGate.NewFolder();
+            GlobalController.OutputPath = folder;
+            GlobalController.OrderedPrefixes = null;
+            CaddySettings mine = CaddySettings.Load();
+            mine.ThreadCount = 3;
+            mine.SiteList = "NoSuchSite";
+            mine.Save();
+
+            GlobalController.OrderedPrefixes = null;
+            Assert.NotEqual(3, CaddySettings.Load().ThreadCount);
+            Logger.FlushLogs(null);
+            Assert.Contains("<ThreadCount>3</ThreadCount>", File.ReadAllText(Path.Combine(folder, "CaddySettings.xml.bak")));
+            Assert.Contains("NoSuchSite", File.ReadAllText(Path.Combine(folder, "NoteCaddy error_log.txt")));
+        }
+
+        [Fact]
         public void WordMappingsWriteDefaultsOnFirstRunAndReadBackASavedFile()
         {
             string folder = ModelBehindGate.NewFolder();
