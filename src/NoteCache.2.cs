@@ -4,6 +4,7 @@ using System.Linq;
 using RennoRio.Business;
 using RennoRio.Business.Database;
 using System.Collections.Concurrent;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 namespace NoteCaddy.Business
@@ -164,12 +165,12 @@ namespace NoteCaddy.Business
                             if (nd.ShowOpportunities)
                             {
                                 output += "Replace: NC." + currentItem + " with " + nd.Success + "\r\n";
-                                output2 = output2.Replace("NC." + currentItem, (nd.Success).ToString());
+                                output2 = Regex.Replace(output2, Regex.Escape("NC." + currentItem) + @"(?!\w)", (nd.Success).ToString());
                             }
                             else
                             {
                                 output += "Replace: NC." + currentItem + " with " + nd.Instances + "\r\n";
-                                output2 = output2.Replace("NC." + currentItem, (nd.Instances).ToString());
+                                output2 = Regex.Replace(output2, Regex.Escape("NC." + currentItem) + @"(?!\w)", (nd.Instances).ToString());
                             }
                         }
                         else
@@ -177,7 +178,7 @@ namespace NoteCaddy.Business
                             if (def.IsUseZeroForNotFound)
                             {
                                 output += "NOT FOUND! Replace: NC." + currentItem + " with 0\r\n";
-                                output2 = output2.Replace("NC." + currentItem, "0");
+                                output2 = Regex.Replace(output2, Regex.Escape("NC." + currentItem) + @"(?!\w)", "0");
                             }
                             else
                             {
@@ -226,7 +227,7 @@ namespace NoteCaddy.Business
                         if (args.IsFound)
                         {
                             output += "Replace: " + args.RequestedStat + " with " + args.ReturnedValue + "\r\n";
-                            output2 = output2.Replace("HEM." + currentItem, args.ReturnedValue.ToString());
+                            output2 = Regex.Replace(output2, Regex.Escape("HEM." + currentItem) + @"(?!\w)", args.ReturnedValue.ToString());
                         }
                         else
                         {
