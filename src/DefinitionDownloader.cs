@@ -59,7 +59,7 @@ namespace NoteCaddy.Business
 					if (xmlList.Length > 0)
 					{
 						NoteDefinitionXML ndx = xmlList[0];
-						byte[] xBytes = System.Text.Encoding.ASCII.GetBytes(ndx.XML);
+						byte[] xBytes = System.Text.Encoding.UTF8.GetBytes(ndx.XML);
 						MemoryStream ms = new MemoryStream(xBytes);
 						XmlSerializer ser = new XmlSerializer(typeof(ReadDescription));
 						ReadDescription d = (ReadDescription)ser.Deserialize(ms);
