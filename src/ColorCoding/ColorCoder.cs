@@ -19,6 +19,7 @@ namespace NoteCaddy.Business.ColorCoding
         private DateTime minDate, maxDate;
         private List<String> processedPlayers;
         private Queue<String> pendingPlayers;
+        private List<int> busyWorkers;
         private List<AbstractPostgre> databases;
         private Sites site;
         private Boolean isCashPlayers, isTournamentPlayers;
@@ -61,6 +62,7 @@ namespace NoteCaddy.Business.ColorCoding
 
             this.processedPlayers = new List<string>();
             this.pendingPlayers = new Queue<string>();
+            this.busyWorkers = new List<int>();
             this.CurrentDatabase = 0;
 
             if (startDatabase != "")
@@ -104,10 +106,11 @@ namespace NoteCaddy.Business.ColorCoding
             isRunning = false;
         }
 
-        private String GetNextPlayer()
+        private String GetNextPlayer(int worker)
         {
             lock (this.lockObj)
             {
+                this.busyWorkers.Remove(worker);
                 Logger.WriteLog("Getting next player.  Pending players: " + this.pendingPlayers.Count + " is running " + this.isRunning);
                 if (this.pendingPlayers.Count == 0)
                 {
@@ -127,12 +130,21 @@ namespace NoteCaddy.Business.ColorCoding
                                 var playerName = row["playername"].ToString();
                                 if (!this.processedPlayers.Contains(playerName))
                                 {
+                                    this.processedPlayers.Add(playerName);
                                     this.pendingPlayers.Enqueue(playerName);
+                                }
+                                else
+                                {
+                                    this.CurrentPlayer++;
                                 }
                             }
                             this.CurrentDatabasePlayers = 0;
                             this.CurrentDatabase = i;
-                            break;
+                            if (this.pendingPlayers.Count > 0)
+                            {
+                                break;
+                            }
+                            i--; // every name on this page was coded from an earlier database: read its next page
                         }                        
                     }
 
@@ -142,7 +154,7 @@ namespace NoteCaddy.Business.ColorCoding
                     }
                 }
                                 
-                if (this.pendingPlayers.Count == 0 && this.isRunning)
+                if (this.pendingPlayers.Count == 0 && this.isRunning && this.busyWorkers.Count == 0)
                 {
                     this.isRunning = false;
                     Logger.WriteLog("completing color coding process");
@@ -152,6 +164,7 @@ namespace NoteCaddy.Business.ColorCoding
                 else if (this.pendingPlayers.Count > 0)
                 {
                     this.CurrentPlayer++;
+                    this.busyWorkers.Add(worker);
                     return this.pendingPlayers.Dequeue();     
                 }
 
@@ -177,7 +190,14 @@ namespace NoteCaddy.Business.ColorCoding
 
                 try
                 {
-                    var playerName = GetNextPlayer();
+                    String playerName;
+                    int playerDatabase, playerID;
+                    lock (this.lockObj)
+                    {
+                        playerName = GetNextPlayer(id);
+                        playerDatabase = this.CurrentDatabase;
+                        playerID = this.CurrentPlayer;
+                    }
 
                     if (playerName == null)
                     {
@@ -198,7 +218,7 @@ namespace NoteCaddy.Business.ColorCoding
                     }
 
                     Logger.WriteLog("getting player stats for " + playerName);
-                    for (int y = this.CurrentDatabase; y < this.databases.Count; y++)
+                    for (int y = playerDatabase; y < this.databases.Count; y++)
                     {
                         if (isCashPlayers)
                         {
@@ -209,7 +229,7 @@ namespace NoteCaddy.Business.ColorCoding
                             playerStats.Add(databases[y].GetPlayerTournamentStats(playerName, minDate, maxDate, site));
                         }
                     }
-                    var aggregateStats = databases[this.CurrentDatabase].GetAggregateStats(playerStats);
+                    var aggregateStats = databases[playerDatabase].GetAggregateStats(playerStats);
 
                     if (playerName == GlobalController.TargetLogPlayer)
                     {
@@ -288,7 +308,7 @@ namespace NoteCaddy.Business.ColorCoding
                             if (definition.IsStatsMeetCriteria(playerName, site, stats, databases, isLogging, out requiredCriteria, true))
                             {
                                 Logger.WriteLog("Definition: " + definition.Description + " matched for player " + playerName);
-                                playerProcessed(this, new ColorCodeArgs() { PlayerName = playerName, ColorCode = definition, DatabaseName = this.CurrentDatabaseName, PlayerID = this.CurrentPlayer });
+                                playerProcessed(this, new ColorCodeArgs() { PlayerName = playerName, ColorCode = definition, DatabaseName = this.databases[playerDatabase].DbName, PlayerID = playerID });
                                 isColorCoded = true;
                                 break;
                             }
@@ -303,7 +323,7 @@ namespace NoteCaddy.Business.ColorCoding
 
                     if (!isColorCoded)
                     {
-                        playerProcessed(this, new ColorCodeArgs() { PlayerName = playerName, ColorCode = null, DatabaseName = this.CurrentDatabaseName, PlayerID = this.CurrentPlayer });
+                        playerProcessed(this, new ColorCodeArgs() { PlayerName = playerName, ColorCode = null, DatabaseName = this.databases[playerDatabase].DbName, PlayerID = playerID });
                     }
                 }
                 catch (Exception ex)

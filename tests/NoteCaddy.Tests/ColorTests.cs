@@ -223,6 +223,27 @@ Seat 3: Cleo (button) folded before Flop
         }
 
         [Fact]
+        public void ColorCoderWithSeveralWorkersReportsAPlayerOfTwoDatabasesOnceBeforeItCompletes()
+        {
+            ImportHands();
+            using (TestDatabase second = new TestDatabase())
+            {
+                second.Import(Hands);
+                List<ColorDefinition> rules = ModelWithRules(Rule("Caller", "", "", "VPIP:50:100")).ActiveColorDefinitions.ToList();
+                List<string> reported = new List<string>();
+                string[] atCompletion = null;
+                ManualResetEvent complete = new ManualResetEvent(false);
+                ColorCoder coder = new ColorCoder(rules, new DateTime(2024, 1, 1), new DateTime(2024, 1, 3), new List<AbstractPostgre> { db.Database, second.Database },
+                    Sites.PokerStars, true, false, "", 0, new List<string>(), new List<string>(), 0, 0, 2, false, false);
+                coder.playerProcessed += (s, e) => { Thread.Sleep(300); lock (reported) reported.Add(e.PlayerName); };
+                coder.processComplete += (s, e) => { lock (reported) atCompletion = reported.ToArray(); complete.Set(); };
+                coder.StartProcessing();
+                Assert.True(complete.WaitOne(20000));
+                Assert.Equal(new[] { "Anna", "Bert", "Cleo" }, atCompletion.OrderBy(n => n));
+            }
+        }
+
+        [Fact]
         public void StatsAskedFromATableComeFromTheCacheUntilTheNoteCacheRefreshesThem()
         {
             ImportHands();
