@@ -50,7 +50,10 @@ namespace NoteCaddy.Business
                     foreach (Player p in players)
                     {
                         if (this.CancellationPending)
+                        {
+                            e.Cancel = true;
                             return;
+                        }
 
 
                         foreach (NoteDetails noteDetails in p.DbNotes.Where(n => n.ReadID == Definition.ID.ToString()))
@@ -63,6 +66,7 @@ namespace NoteCaddy.Business
                             int returnValue = ((playerCount * 100) / players.Count);
                             returnValue = returnValue / this.databases.Count;
                             returnValue = (returnValue * 9) / 10;
+                            returnValue += (currentDatabase - 1) * 100 / this.databases.Count;
                             ReportProgress(returnValue, "Removed " + noteDetails.ToString() + "");
 
                         }
@@ -82,6 +86,7 @@ namespace NoteCaddy.Business
             catch (Exception ex)
             {
                 Logger.WriteError("error removing notes: " + ex.Message);
+                throw;
             }
             ReportProgress(100, "Finished");
         }

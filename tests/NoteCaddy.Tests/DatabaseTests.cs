@@ -292,6 +292,15 @@ Seat 3: Carol (small blind) folded before Flop
         }
 
         [Fact]
+        public void RemoverEndsWithTheErrorWhenADatabaseCannotBeRead()
+        {
+            TestDatabase gone = new TestDatabase();
+            gone.Dispose();
+
+            Assert.IsAssignableFrom<Exception>(Run(new NoteRemover(null, new List<AbstractPostgre> { gone.Database }, opens, false, false, false)));
+        }
+
+        [Fact]
         public void GroupApplierRewritesNoteTextsInTheNewGroupOrder()
         {
             StoreNotes();
