@@ -80,7 +80,7 @@ namespace NoteCaddy.Business
             string xmlPath = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
             if (!Directory.Exists(xmlPath + "\\safepoints"))
                 Directory.CreateDirectory(xmlPath + "\\safepoints");
-            sp.FileName = xmlPath + "\\safepoints\\" + DateTime.Now.Year + DateTime.Now.Month + DateTime.Now.Day + ".xml";
+            sp.FileName = xmlPath + "\\safepoints\\" + DateTime.Now.Year + DateTime.Now.Month.ToString("00") + DateTime.Now.Day.ToString("00") + ".xml";
             sp.Save();
 
             Logger.WriteLog("saved", false);

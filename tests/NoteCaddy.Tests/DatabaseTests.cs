@@ -248,7 +248,7 @@ Seat 3: Carol (small blind) folded before Flop
             int bob = GlobalController.PlayerLibrary.GetPlayer("Bob", Sites.PokerStars, db.Database).Id;
             db.Database.SetPlayerManualNotes(bob, new List<string> { "calls too much" });
             string file = Path.Combine(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName), "safepoints",
-                "" + DateTime.Now.Year + DateTime.Now.Month + DateTime.Now.Day + ".xml");
+                "" + DateTime.Now.Year + DateTime.Now.Month.ToString("00") + DateTime.Now.Day.ToString("00") + ".xml");
             try
             {
                 Run(new NoteArchiver(new List<AbstractPostgre> { db.Database }));
