@@ -108,9 +108,11 @@ namespace NoteCaddy.Business
                 }
 
                 // write the output to disk
-                StreamWriter sw = new StreamWriter(@"NOTES_EXPORT.txt", false);
-                sw.Write(sb.ToString());
-                sw.Close();
+                using (StreamWriter sw = new StreamWriter(@"NOTES_EXPORT.txt", false))
+                {
+                    sw.Write(sb.ToString());
+                    sw.Close();
+                }
 
                 // open the output file
                 Process p = new Process();
