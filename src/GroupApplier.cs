@@ -54,7 +54,7 @@ namespace NoteCaddy.Business
                     db.ProcessPendingInserts(false);
                     playerIdx++;
                     int percent = (playerIdx * 100) / players.Count;
-                    percent *= idx;
+                    percent += (idx - 1) * 100;
                     percent /= this.databases.Count;
                     if (this.CancellationPending)
                         break;
