@@ -184,6 +184,10 @@ namespace NoteCaddy.Business.ColorCoding
             {
                 if (id > this.ThreadCount)
                 {
+                    lock (this.lockObj)
+                    {
+                        this.busyWorkers.Remove(id);
+                    }
                     Thread.Sleep(100);
                     continue;
                 }
@@ -201,6 +205,12 @@ namespace NoteCaddy.Business.ColorCoding
 
                     if (playerName == null)
                     {
+                        if (this.isRunning)
+                        {
+                            // other workers still hold players: wait for them, then ask again
+                            Thread.Sleep(100);
+                            continue;
+                        }
                         break;
                     }
 
