@@ -65,7 +65,7 @@ namespace NoteCaddy.Business.Synchronization
 
                 return notes; // now sync up this ready notes object
             }
-            catch (Exception ex)
+            catch (FileNotFoundException ex) // no notes file yet: start an empty one
             {
                 Logger.WriteLog("error reading notes: " + ex.Message);
                 Logger.WriteError("error reading notes: " + ex.Message);

@@ -129,7 +129,7 @@ namespace NoteCaddy.Business.Synchronization
                 }
                 return result;
             }
-            catch
+            catch (FileNotFoundException) // no notes file yet: start an empty one
             {
                 return new PokerStarsNotes();
             }
