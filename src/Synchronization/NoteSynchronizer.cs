@@ -113,7 +113,7 @@ namespace NoteCaddy.Business.Synchronization
                                     // only continue through the synchronization when client-to-manual synch is enabled.
                                     if (isClientToManual) // the client file will overwrite the manual notes on-site
                                         // check the client file notes against the manual db notes and add the client notes if they aren't there
-                                        foreach (NoteDetails nd in player.FileNotes)
+                                        foreach (NoteDetails nd in player.FileNotes.Where(n => n.Prefix == "M")) // the database notes added below keep their prefix
                                         {
                                             string note = nd.Text.Trim();
                                             if (!note.In("", "®")) // it has something in it
@@ -126,8 +126,8 @@ namespace NoteCaddy.Business.Synchronization
                                                     if (db.GetType() == typeof(Hm2Postgre))
                                                     {
                                                         // make sure the manual notes file notes don't exist manual notes in the on-site db.
-                                                        if (!player.ManualNotes.Contains(nd.Text))
-                                                            player.ManualNotes.Add(nd.Text); // add the client note to the list for later sync-up with Hm2
+                                                        if (!p.ManualNotes.Contains(nd.Text))
+                                                            p.ManualNotes.Add(nd.Text); // add the client note to the list for later sync-up with Hm2
                                                     }
                                                     else if (db.IsHem || !hasConsolidatedNotes || !isConsolidatePt3Notes)
                                                     {
@@ -174,7 +174,7 @@ namespace NoteCaddy.Business.Synchronization
                                         // do hm2 notes
                                         if (isManualToClient && db.GetType() == typeof(Hm2Postgre))
                                         {
-                                            foreach (string entry in player.ManualNotes)
+                                            foreach (string entry in p.ManualNotes)
                                             {
                                                 NoteDetails dbnote = NoteDetails.GetDetailsFromText(entry);
                                                 if (!player.FileNotes.Contains(dbnote))

@@ -122,6 +122,23 @@ Seat 3: Cid (big blind) folded before Flop
         }
 
         [Fact]
+        public void PlayerInTwoDatabasesGetsTheFileNotesInEachHostAndKeepsTheNotePrefixes()
+        {
+            StoreNotes(Sites.PokerStars);
+            using (TestDatabase second = SecondDatabase())
+            {
+                int ann = (int)second.Scalar("SELECT player_id FROM players WHERE playername = 'Ann'");
+                second.Database.SetPlayerManualNotes(ann, new List<string> { "host read" });
+                string file = WriteNoteFile(Sites.PokerStars, "Ann", "file read");
+
+                Assert.Equal(true, Synchronize(Sites.PokerStars, file, false, true, true, true, false, db.Database, second.Database));
+
+                Assert.Equal(new[] { "host read", "file read" }, second.Database.GetPlayerManualNotes(ann));
+                Assert.Equal("file read\nhost read\nPF: opens (3/4)\nF: c-bets (1/2)", ReadNoteFile(Sites.PokerStars, file)["Ann"]);
+            }
+        }
+
+        [Fact]
         public void FileStaysAsItWasWithoutHoldemPermissionOrWhenCancelled()
         {
             StoreNotes(Sites.PokerStars);
@@ -168,6 +185,17 @@ Seat 3: Cid (big blind) folded before Flop
             Assert.Equal(isFileThere, File.Exists(file));
             if (site == Sites.PokerStars && error == null)
                 Assert.Equal("PF: opens (1/1)", ReadNoteFile(site, file)["Cid"]);
+        }
+
+        /// <summary>
+        /// Another host database with the same hand, its players on PokerStars, without notes.
+        /// </summary>
+        private TestDatabase SecondDatabase()
+        {
+            TestDatabase second = new TestDatabase();
+            second.Import(Hand);
+            second.Scalar("UPDATE players SET site_id = " + AbstractPostgre.GetHemSite(Sites.PokerStars));
+            return second;
         }
 
         // ---- note files in each site's format ----
@@ -228,12 +256,14 @@ Seat 3: Cid (big blind) folded before Flop
         }
 
         /// <summary>
-        /// Runs the BackgroundWorker to its end and gives its result; useGroupings is the opposite of
-        /// isShowPercentage, so that a synchronizer taking the two swapped shows it.
+        /// Runs the BackgroundWorker on the databases given (else the test's one) to its end and gives
+        /// its result; useGroupings is the opposite of isShowPercentage, so that a synchronizer taking
+        /// the two swapped shows it.
         /// </summary>
-        private object Synchronize(Sites site, string file, bool isShowPercentage, bool isCaddyToClient, bool isClientToManual, bool isManualToClient)
+        private object Synchronize(Sites site, string file, bool isShowPercentage, bool isCaddyToClient, bool isClientToManual, bool isManualToClient,
+            bool isConsolidatePt3Notes = false, params AbstractPostgre[] databases)
         {
-            NoteCaddy.Business.NoteSynchronizer worker = new NoteCaddy.Business.NoteSynchronizer(site, new List<AbstractPostgre> { db.Database }, file, false,
+            NoteCaddy.Business.NoteSynchronizer worker = new NoteCaddy.Business.NoteSynchronizer(site, databases.Length > 0 ? databases.ToList() : new List<AbstractPostgre> { db.Database }, file, isConsolidatePt3Notes,
                 isShowPercentage, !isShowPercentage, false, false, isCaddyToClient, isClientToManual, isManualToClient);
             object result = null;
             ManualResetEvent done = new ManualResetEvent(false);
