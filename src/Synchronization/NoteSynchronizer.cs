@@ -121,7 +121,7 @@ namespace NoteCaddy.Business.Synchronization
                                                 nd.ShowOpportunities = false;
                                                 nd.Prefix = "M";
 
-                                                if (player.DbNotes.Where(d => d.Text.ToLower() == nd.Text.ToLower()).Count() <= 0) // lacking on postgres db
+                                                if (p.DbNotes.Where(d => d.Text.ToLower() == nd.Text.ToLower()).Count() <= 0) // lacking on postgres db
                                                 {
                                                     if (db.GetType() == typeof(Hm2Postgre))
                                                     {
@@ -132,13 +132,14 @@ namespace NoteCaddy.Business.Synchronization
                                                     else if (db.IsHem || !hasConsolidatedNotes || !isConsolidatePt3Notes)
                                                     {
                                                         Logger.WriteLog("Adding note to database: " + nd, false);
-                                                        nd.Prefix = "M"; player.DbNotes.Add(nd);
+                                                        nd.Prefix = "M"; p.DbNotes.Add(nd);
                                                         p.LastNotesModified = DateTime.Now.AddSeconds(1);
                                                         nd.LastModified = DateTime.Now.AddSeconds(1);
                                                     }
                                                 }
                                             }
                                         }
+                                    if (!db.IsHem) hasConsolidatedNotes = true; // with PT3 consolidation, the next PT3 databases get no client notes
                                     #endregion
                                     Logger.WriteLog("DB notes for player: " + player.Name + " being added to file\r\n-----------------");
                                     #region CADDY-TO-CLIENT

@@ -138,6 +138,30 @@ Seat 3: Cid (big blind) folded before Flop
             }
         }
 
+        /// <summary>
+        /// A database of another tracker (neither Hm2Postgre nor IsHem), whose manual notes are notes of its own.
+        /// </summary>
+        private class Pt3Database : AbstractPostgre { }
+
+        [Theory]
+        [InlineData(true, 0L)]
+        [InlineData(false, 1L)]
+        public void ClientNotesGoToEveryPt3DatabaseOrOnlyToTheFirstWhenConsolidated(bool isConsolidatePt3Notes, long inSecond)
+        {
+            StoreNotes(Sites.PokerStars);
+            using (TestDatabase second = SecondDatabase())
+            {
+                string file = WriteNoteFile(Sites.PokerStars, "Ann", "file read");
+
+                Assert.Equal(true, Synchronize(Sites.PokerStars, file, false, false, true, false, isConsolidatePt3Notes,
+                    new Pt3Database { ConnectionString = db.Database.ConnectionString }, new Pt3Database { ConnectionString = second.Database.ConnectionString }));
+
+                const string count = "SELECT count(*) FROM nc_notes WHERE prefix = 'M' AND text = 'file read'";
+                Assert.Equal(1L, db.Scalar(count));
+                Assert.Equal(inSecond, second.Scalar(count));
+            }
+        }
+
         [Fact]
         public void FileStaysAsItWasWithoutHoldemPermissionOrWhenCancelled()
         {
