@@ -83,8 +83,9 @@ namespace NoteCaddy.Business.Synchronization
                 if (!Directory.Exists(file.DirectoryName + @"\note_backups"))
                     Directory.CreateDirectory(file.DirectoryName + @"\note_backups");
 
-                // make a copy the current notes folder for backup.
-                File.Copy(file.FullName, file.DirectoryName + @"\note_backups\bak" + DateTime.Now.Ticks + ".xml");
+                // make a copy the current notes folder for backup (when there is one yet).
+                if (file.Exists)
+                    File.Copy(file.FullName, file.DirectoryName + @"\note_backups\bak" + DateTime.Now.Ticks + ".xml");
 
                 foreach (OnGamePlayer player in Players)
                 {
@@ -101,6 +102,7 @@ namespace NoteCaddy.Business.Synchronization
             {
                 Logger.WriteLog("error saving ongame file with contents: " + notes + "\r\n\r\nError: " + ex.Message);
                 Logger.WriteError("error saving ongame file with contents: " + notes + "\r\n\r\nError: " + ex.Message);
+                throw;
             }
         }
     }

@@ -181,13 +181,12 @@ Seat 3: Cid (big blind) folded before Flop
         }
 
         /// <summary>
-        /// Stars and OnGame read a missing file as empty (Stars then writes it, OnGame cannot back it
-        /// up and does not); Tilt and Party end the run with the error, as each site does on a file
-        /// it cannot read.
+        /// Stars and OnGame read a missing file as empty and then write it; Tilt and Party end the
+        /// run with the error, as each site does on a file it cannot read.
         /// </summary>
         [Theory]
         [InlineData(Sites.PokerStars, null, null, true)]
-        [InlineData(Sites.OnGame, null, null, false)]
+        [InlineData(Sites.OnGame, null, null, true)]
         [InlineData(Sites.PokerStars, "<notes version=\"1\">\r\n\t<note player=\"Ben\" label=\"0\" update=\"1\">fish", typeof(IndexOutOfRangeException), true)]
         [InlineData(Sites.OnGame, "Player.notes.Ben\r\n", typeof(ArgumentOutOfRangeException), true)]
         [InlineData(Sites.FullTilt, null, typeof(FileNotFoundException), false)]
@@ -207,7 +206,7 @@ Seat 3: Cid (big blind) folded before Flop
             else
                 Assert.IsType(error, result);
             Assert.Equal(isFileThere, File.Exists(file));
-            if (site == Sites.PokerStars && error == null)
+            if (error == null)
                 Assert.Equal("PF: opens (1/1)", ReadNoteFile(site, file)["Cid"]);
         }
 
