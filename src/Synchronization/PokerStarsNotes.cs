@@ -65,7 +65,7 @@ namespace NoteCaddy.Business.Synchronization
                         end = line.IndexOf("\"", start + 1);
                         string color = line.Substring(start, end - start);
                         start = line.IndexOf(">") + ">".Length;
-                        end = line.IndexOf("<", start + 1);
+                        end = line.IndexOf("<", start);
                         string Text = line.Substring(start, end - start);
                         result.labels.Add(new label() { color = color, index = index, Text = Text });
                     }

@@ -71,7 +71,7 @@ namespace NoteCaddy.Business.Synchronization
                         }
                         note.Note += noteDetails + "\r\n";
                     }
-                    if (note.Note != "" || note.label != "0")
+                    if (note.Note != "" || note.label != "-1") // -1: no label
                     {
                         psNotes.znotes.Add(note);
                     }

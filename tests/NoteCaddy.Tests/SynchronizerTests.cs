@@ -210,6 +210,20 @@ Seat 3: Cid (big blind) folded before Flop
                 Assert.Equal("PF: opens (1/1)", ReadNoteFile(site, file)["Cid"]);
         }
 
+        [Fact]
+        public void StarsFileKeepsLabelsWithoutTextAndYellowPlayersWithoutNotes()
+        {
+            StoreNotes(Sites.PokerStars);
+            string file = WriteNoteFile(Sites.PokerStars, "Ben", "");
+            File.WriteAllText(file, File.ReadAllText(file).Replace("\t<labels>", "\t<labels>\r\n\t\t<label id=\"0\" color=\"Yellow\"></label>"));
+
+            Assert.Equal(true, Synchronize(Sites.PokerStars, file, false, false, true, false));
+
+            PokerStarsNotes notes = PokerStarsNotes.LoadFile(file);
+            Assert.Equal("", notes.labels.Single().Text);
+            Assert.Equal("Ben", notes.znotes.Single().player); // Ann and Cid have neither label nor text here
+        }
+
         /// <summary>
         /// Another host database with the same hand, its players on PokerStars, without notes.
         /// </summary>
