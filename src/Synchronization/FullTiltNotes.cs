@@ -167,6 +167,8 @@ namespace NoteCaddy.Business.Synchronization
                     if (!(fi.Name.EndsWith("server.xml") || fi.Name.EndsWith("client.xml")))
                         try
                         {
+                            using (XmlReader reader = XmlReader.Create(fi.FullName))
+                                if (!reader.IsStartElement("PLAYERDATA")) continue; // LoadFile backs up and rewrites the file, so only a notes file may reach it
                             FullTiltNotes.LoadFile(fi.FullName);
                             fileFound = fi.FullName;
                             break;

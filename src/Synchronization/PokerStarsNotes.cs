@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Xml;
 using System.Xml.Serialization;
 using System.IO;
 using RennoRio.Business;
@@ -279,9 +280,9 @@ namespace NoteCaddy.Business.Synchronization
                     {
                         pokerStarsFolderPath = @"c:\program files\pokerstars";
                     }
-                    else if (Directory.Exists(@"c:\program files\pokerstars (x86)"))
+                    else if (Directory.Exists(@"c:\program files (x86)\pokerstars"))
                     {
-                        pokerStarsFolderPath = @"c:\program files\pokerstars (x86)";
+                        pokerStarsFolderPath = @"c:\program files (x86)\pokerstars";
                     }
                 }
                 else// windows Vista and later
@@ -301,6 +302,8 @@ namespace NoteCaddy.Business.Synchronization
                         {
                             try// try opening the file as a test
                             {
+                                using (XmlReader reader = XmlReader.Create(file.FullName))
+                                    if (!reader.IsStartElement("notes")) continue; // LoadFile reads any xml file, so look for the notes root first
                                 LoadFile(file.FullName);
                                 settings.StarsNotes = file.FullName;// if it works set it
                                 settings.Save();
