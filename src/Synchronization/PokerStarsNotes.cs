@@ -67,7 +67,7 @@ namespace NoteCaddy.Business.Synchronization
                         string color = line.Substring(start, end - start);
                         start = line.IndexOf(">") + ">".Length;
                         end = line.IndexOf("<", start);
-                        string Text = line.Substring(start, end - start);
+                        string Text = Descape(line.Substring(start, end - start));
                         result.labels.Add(new label() { color = color, index = index, Text = Text });
                     }
                     if (line.Trim().StartsWith("<note "))
@@ -190,7 +190,7 @@ namespace NoteCaddy.Business.Synchronization
 
         static string Descape(string input)
         {
-            return input.Replace("&amp;", "&").Replace("&lt;", "<").Replace("&gt;", ">").Replace("&quot;", "\"");
+            return input.Replace("&lt;", "<").Replace("&gt;", ">").Replace("&quot;", "\"").Replace("&amp;", "&");
         }
 
         [Serializable]
