@@ -121,7 +121,7 @@ namespace NoteCaddy.Business.Synchronization
         {
             switch (label)
             {
-                case 4:
+                case 5:
                     return "Yellow";
                 case 7:
                     return "LimeGreen";

@@ -39,7 +39,7 @@ namespace NoteCaddy.Business.Synchronization
                 else
                 {                   
                         Player player = dbPlayers.First(l => l.Name == ogp.Name);
-                        player.ClientNotes = new ClientNotes { ColorCode = ogp.Class, Text = ogp.Notes };
+                        player.ClientNotes = new ClientNotes { ColorCode = ogp.Class, Text = ogp.Notes, TimeStamp = ogp.TimeStamp };
                 }
             }
 

@@ -37,7 +37,7 @@ namespace NoteCaddy.Business.Synchronization
                 else
                 {
                     Player player = dbPlayers.First(l => l.Name == note.PlayerId);
-                    player.ClientNotes = new ClientNotes { ColorCode = note.ColourIx, Text = note.Text };
+                    player.ClientNotes = new ClientNotes { ColorCode = note.ColourIx??("-1"), Text = note.Text };
                 }
             }
             foreach (var player in dbPlayers.Where(d => d.ClientNotes == null))
