@@ -52,7 +52,7 @@ namespace NoteCaddy.Business.Synchronization
 
         protected override void PersistNoteFile(List<Player> players)
         {
-            ogNotes.Players.Clear();
+            ogNotes.Players.RemoveAll(n => players.Any(p => p.Name == n.Name)); // notes on players in no database stay
             foreach (Player player in players)
             {
                 OnGamePlayer ogPlayer = new OnGamePlayer

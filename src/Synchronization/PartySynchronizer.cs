@@ -49,7 +49,7 @@ namespace NoteCaddy.Business.Synchronization
 
         protected override void PersistNoteFile(List<Player> players)
         {
-            pNotes.Notes.Clear();
+            pNotes.Notes.RemoveAll(n => players.Any(p => p.Name == n.Player)); // notes on players in no database stay
             foreach (Player player in players)
             {
                 PartyNotes.PNote note = new PartyNotes.PNote

@@ -51,7 +51,7 @@ namespace NoteCaddy.Business.Synchronization
         protected override void PersistNoteFile(List<Player> players)
         {
             Logger.WriteLog("Saving stars note file");
-            psNotes.znotes.Clear();
+            psNotes.znotes.RemoveAll(n => players.Any(p => p.Name == n.player)); // notes on players in no database stay
             foreach (Player player in players)
             {
                 try

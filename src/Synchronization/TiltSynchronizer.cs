@@ -50,7 +50,7 @@ namespace NoteCaddy.Business.Synchronization
 
         protected override void PersistNoteFile(List<Player> players)
         {
-            ftpNotes.NOTES.Clear();
+            ftpNotes.NOTES.RemoveAll(n => players.Any(p => p.Name == n.PlayerId)); // notes on players in no database stay
             foreach (Player player in players)
             {
                 FullTiltNotes.NOTE note = new FullTiltNotes.NOTE

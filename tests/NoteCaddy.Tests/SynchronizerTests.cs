@@ -96,7 +96,7 @@ Seat 3: Cid (big blind) folded before Flop
         public void FileGetsTheDatabaseNotesOrderedByPrefixAndKeepsTheClientNotes(Sites site, bool isShowPercentage)
         {
             StoreNotes(site);
-            string file = WriteNoteFile(site, "Ann", "my read\nF: stale", "Ben", "fish");
+            string file = WriteNoteFile(site, "Ann", "my read\nF: stale", "Ben", "fish", "Zed", "in no database");
 
             Assert.Equal(true, Synchronize(site, file, isShowPercentage, true, false, false));
 
@@ -105,6 +105,7 @@ Seat 3: Cid (big blind) folded before Flop
             Assert.Equal("my read\nPF: opens (3/4)" + percent75 + "\nF: c-bets (1/2)" + percent50, notes["Ann"]);
             Assert.Equal("fish", notes["Ben"]);
             Assert.Equal("PF: opens (1/1)" + percent100, notes["Cid"]);
+            Assert.Equal("in no database", notes["Zed"]);
         }
 
         [Fact]
