@@ -190,7 +190,7 @@ namespace NoteCaddy.Business
                     AllSessionHands.Add(tp.CurrentHand.Hand);
                 }
 
-                NoteHistory.Add(new NoteHistoryHolder() { PlayerAtTable = player, Note = nd, TimeAdded = DateTime.Now });
+                NoteHistory.Add(new NoteHistoryHolder() { PlayerAtTable = player, Note = nd, TimeAdded = DateTime.Now, Hand = tp.CurrentHand.Hand });
             }
         }
 
@@ -237,6 +237,10 @@ namespace NoteCaddy.Business
 
                     TableNotes[holder.PlayerAtTable] = NoteDetails.CombineNoteLists(TableNotes[holder.PlayerAtTable],
                                                                           new List<NoteDetails>() { holder.Note });
+
+                    PlayerTableNoteHolder playerTableNote = new PlayerTableNoteHolder() { PlayerAtTable = holder.PlayerAtTable, NoteID = holder.Note.Definition.ID };
+                    if (!PlayerHands.ContainsKey(playerTableNote)) { PlayerHands.Add(playerTableNote, new List<Hand>()); }
+                    PlayerHands[playerTableNote].Add(holder.Hand);
                 }
 
                 if (!TableSessionStates.ContainsKey(tableName)) { TableSessionStates.Add(tableName, "Entire Session"); }
@@ -259,6 +263,10 @@ namespace NoteCaddy.Business
 
                     TableNotes[holder.PlayerAtTable] = NoteDetails.CombineNoteLists(TableNotes[holder.PlayerAtTable],
                                                                           new List<NoteDetails>() { holder.Note });
+
+                    PlayerTableNoteHolder playerTableNote = new PlayerTableNoteHolder() { PlayerAtTable = holder.PlayerAtTable, NoteID = holder.Note.Definition.ID };
+                    if (!PlayerHands.ContainsKey(playerTableNote)) { PlayerHands.Add(playerTableNote, new List<Hand>()); }
+                    PlayerHands[playerTableNote].Add(holder.Hand);
                 }
 
                 DateTime startTime = DateTime.Now.AddMinutes(-minutes);
@@ -342,5 +350,6 @@ namespace NoteCaddy.Business
         public PlayerAtTable PlayerAtTable { get; set; }
         public DateTime TimeAdded { get; set; }
         public NoteDetails Note { get; set; }
+        public Hand Hand { get; set; }
     }
 }

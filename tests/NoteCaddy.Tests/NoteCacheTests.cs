@@ -240,12 +240,13 @@ Seat 2: Hero (big blind) collected ($0.10)
             ReadDescription opens = store.Definitions.First(d => d.Name == "Opens");
             NoteDetails unfit = Note(store.Definitions.First(d => d.Name == "Folds"), 1, 5);
             unfit.MinimumOccurrences = 3;
-            TablePlayer villain = new TablePlayer { Player = new Player { Id = Id("Villain") }, CurrentHand = new PlayerHand { Hand = new Hand { Table = new Table { Name = "Gamma" } } } };
+            TablePlayer villain = new TablePlayer { Player = new Player { Id = Id("Villain") }, CurrentHand = new PlayerHand { Hand = new Hand { Text = "hand", Table = new Table { Name = "Gamma" } } } };
             foreach (NoteDetails note in new[] { Note(opens, 3, 5), Note(opens, 2, 5), unfit })
                 model.SessionNotes.AddNewSessionNote(villain, "Gamma", note);
 
             model.SessionNotes.EntireTableSession("Gamma");
             Assert.Equal("Opens 5/10", Counts(Ask(model, "Gamma (0.05/0.10)", upperLimit: 1)));
+            Assert.Equal(new[] { "hand", "hand" }, model.SessionNotes.GetPlayerNoteHistoryHands(Id("Villain"), opens.ID, "Gamma"));
 
             model.SessionNotes.SetAllNotes("Gamma");
             Assert.Equal("Folds 5/10", Counts(Ask(model, "", upperLimit: 1)));
