@@ -368,8 +368,6 @@ namespace NoteCaddy.Business
                                             MaximumPlayerRange = note.MaximumPlayerRange
                                         };
 
-                                        copy.NetBigBlinds += bystander.CurrentHand.Stats.NetAmount / hand.BigBlind;
-
                                         PersistNote(copy, bystander, hand, out persist);
                                         recipients.Add(bystander.Player);
                                     }

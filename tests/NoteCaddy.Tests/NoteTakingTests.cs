@@ -94,7 +94,9 @@ namespace NoteCaddy.Tests
         public void MainNoteTakingStoresNotesAndOnRestartReadsOnlyNewHands()
         {
             db.Import(Hand(3001));
-            Model(false);
+            ReadDescription watches = Definition("watches", "Raise");
+            watches.IsBystanderNote = true;
+            Model(false, watches);
             int started = 0, processed = 0;
             model.noteProcessStarted += (s, e) => started++;
             model.handProcessed += (s, e) => processed++;
@@ -105,6 +107,7 @@ namespace NoteCaddy.Tests
             Assert.Equal(1, processed);
             Assert.Equal(1, Note("bob", "opens").Instances);
             Assert.Equal(new List<int> { (int)HandId(3001) }, Note("bob", "opens").GuiltyHands);
+            Assert.Equal(20.5m, Note("carol", "watches").NetBigBlinds);
 
             model.StopAllNoteTaking(false);
             WaitFor(() => model.NoteTaker == null);
