@@ -312,7 +312,8 @@ namespace NoteCaddy.Business
                                     Player TheEnemy = tp.CurrentHand.EnemyPlayer.Player;
 
                                     if (TheEnemy.Id <= 0)
-                                        TheEnemy = GlobalController.PlayerLibrary.GetPlayer(tp.CurrentHand.EnemyPlayer.Player.Name, tp.CurrentHand.EnemyPlayer.Player.Site, CurrentDatabase);
+                                        TheEnemy = GlobalController.PlayerLibrary.GetPlayer(tp.CurrentHand.EnemyPlayer.Player.Name, tp.CurrentHand.EnemyPlayer.Player.Site, CurrentDatabase) ?? TheEnemy;
+                                    tp.CurrentHand.EnemyPlayer.Player = TheEnemy;
 
                                     playerName = TheEnemy.Name;
                                     PersistNote(note, tp.CurrentHand.EnemyPlayer, hand, out persist);

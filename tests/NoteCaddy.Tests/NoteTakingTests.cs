@@ -179,6 +179,23 @@ namespace NoteCaddy.Tests
         }
 
         [Fact]
+        public void ANoteGivenToAnEnemyMissingFromTheDatabaseLeavesTheHandsOtherNotes()
+        {
+            db.Import(Hand(3035));
+            ReadDescription toEnemy = Definition("3bet against", "Raise2");
+            toEnemy.IsGiveNoteToEnemy = true;
+            Model(false, toEnemy, Definition("folds", "Fold"));
+            string histories = Path.Combine(folder, "histories");
+            Directory.CreateDirectory(histories);
+            File.WriteAllText(Path.Combine(histories, "a.txt"), Hand(3036).Replace("bob", "zed"));
+
+            NoteTaker task = model.GetTaskNoteTaker(model.ActiveNoteDefinitions, histories);
+            task.Start();
+            WaitFor(() => task.Streamer.State == StreamStates.Finished);
+            WaitFor(() => Note("dave", "folds") != null);
+        }
+
+        [Fact]
         public void SeekProcessorFindsNotesWithoutTouchingDefinitionRuntimes()
         {
             db.Import(Hand(3041) + Hand(3042));
