@@ -275,9 +275,6 @@ namespace NoteCaddy.Business
                             if (isWizardPlayed)
                                 continue;
 
-                            if (requestWizard != null)
-                                requestWizard(this, new WizardRequestEventArgs(hand, new List<NoteDetails> { note }));
-
                             isWizardPlayed = true;
 
                             continue;

@@ -269,12 +269,16 @@ namespace NoteCaddy.Tests
         public void ConfirmedWizardNoteIsPersisted()
         {
             db.Import(Hand(3081));
-            Model(false);
+            ReadDescription wizard = Definition("wizard", "Raise");
+            wizard.IsSNGWizard = true;
+            Model(false, wizard);
+            int asked = 0;
+            model.requestWizard += (s, e) => asked++;
             model.StartMainNoteTaking(false);
             WaitFor(() => LastHoldemCash() == HandId(3081));
+            Assert.Equal(1, asked);
             Hand hand = HandHistoryParser.Parse(Hand(3081));
             hand.ID = (int)HandId(3081);
-            ReadDescription wizard = Definition("wizard", "Call");
             NoteDetails note = new NoteDetails { Definition = wizard, ReadID = wizard.ID.ToString(), Prefix = "PF", Text = "called a 3-bet", Instances = 1, Opportunities = 1, GuiltyHands = new List<int> { hand.ID } };
 
             model.ConfirmSNGWizardNote(hand, hand.PlayersByName["bob"], note);
