@@ -95,6 +95,10 @@ namespace NoteCaddy.Business
             if (model.Settings.IsUseSessionNotes && model.SessionNotes.TableSessionStates.ContainsKey(tableName) &&
                model.SessionNotes.TableSessionStates[tableName] != "All Notes")
                 return model.SessionNotes.GetPlayerSessionNotes(playerID, tableName);
+            string tableWithoutBigBlind = tableName.IndexOf("(") > 0 ? tableName.Substring(0, tableName.IndexOf("(")).Trim() : tableName;
+            if (model.Settings.IsUseSessionNotes && model.SessionNotes.TableSessionStates.ContainsKey(tableWithoutBigBlind) &&
+               model.SessionNotes.TableSessionStates[tableWithoutBigBlind] != "All Notes")
+                return model.SessionNotes.GetPlayerSessionNotes(playerID, tableWithoutBigBlind);
 
             var db = model.Databases.First(d => d.DbName.ToLower() == databaseName.ToLower());
             if (db.GetType() != typeof(Hm2Postgre))

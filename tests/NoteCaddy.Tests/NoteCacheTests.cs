@@ -247,6 +247,7 @@ Seat 2: Hero (big blind) collected ($0.10)
             model.SessionNotes.EntireTableSession("Gamma");
             Assert.Equal("Opens 5/10", Counts(Ask(model, "Gamma (0.05/0.10)", upperLimit: 1)));
             Assert.Equal(new[] { "hand", "hand" }, model.SessionNotes.GetPlayerNoteHistoryHands(Id("Villain"), opens.ID, "Gamma"));
+            Assert.Equal("Opens 5/10", Counts(model.PlayerNotes.GetCaddyNotesImmediately(store.Db.Database.DbName, Id("Villain"), "Holdem NL", 6, "", false, false, true, true, 0, 1, "Gamma (0.05/0.10)")));
 
             model.SessionNotes.SetAllNotes("Gamma");
             Assert.Equal("Folds 5/10", Counts(Ask(model, "", upperLimit: 1)));
