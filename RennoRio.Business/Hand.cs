@@ -26,6 +26,8 @@ namespace RennoRio.Business
         public int PlayersSawTurn { get; set; }
         public int PlayersSawRiver { get; set; }
         public decimal FlopEffectiveStack { get; set; }
+        public decimal TurnEffectiveStack { get; set; }
+        public decimal RiverEffectiveStack { get; set; }
 
         public Hand()
         {

@@ -177,11 +177,11 @@ namespace RennoRio.Business
                         s.Committed = 0;
                     string board = string.Join(" ", BracketRegex.Matches(line).Cast<Match>().Select(m => m.Groups["cards"].Value));
                     int saw = seats.Count(s => !s.IsFolded);
+                    List<decimal> left = seats.Where(s => !s.IsFolded).Select(s => s.Stack - s.Invested).OrderByDescending(x => x).ToList();
                     if (street == 1)
                     {
                         hand.FlopBoard = board;
                         hand.PlayersSawFlop = saw;
-                        List<decimal> left = seats.Where(s => !s.IsFolded).Select(s => s.Stack - s.Invested).OrderByDescending(x => x).ToList();
                         hand.FlopEffectiveStack = left[Math.Min(1, left.Count - 1)] / hand.BigBlind;
                         foreach (Seat s in seats.Where(s => !s.IsFolded))
                             s.Player.CurrentHand.Stats.SawFlop = 1;
@@ -190,11 +190,13 @@ namespace RennoRio.Business
                     {
                         hand.TurnBoard = board;
                         hand.PlayersSawTurn = saw;
+                        hand.TurnEffectiveStack = left[Math.Min(1, left.Count - 1)] / hand.BigBlind;
                     }
                     else
                     {
                         hand.RiverBoard = board;
                         hand.PlayersSawRiver = saw;
+                        hand.RiverEffectiveStack = left[Math.Min(1, left.Count - 1)] / hand.BigBlind;
                     }
                 }
                 else if (line.StartsWith("*** SHOW DOWN ***"))

@@ -494,7 +494,7 @@ namespace NoteCaddy.Business
                 {
                     if (ph.Hand.PlayersSawTurn > 0)
                     {
-                        noteText = noteText.Replace("$turneffectivestack", RennoRio.Business.Hand.GetStackDescription(RennoRio.Business.Hand.GetStackSizeGeneralization(ph.Hand.FlopEffectiveStack)));
+                        noteText = noteText.Replace("$turneffectivestack", RennoRio.Business.Hand.GetStackDescription(RennoRio.Business.Hand.GetStackSizeGeneralization(ph.Hand.TurnEffectiveStack)));
                     }
                     else
                     {
@@ -505,7 +505,7 @@ namespace NoteCaddy.Business
                 {
                     if (ph.Hand.PlayersSawRiver > 0)
                     {
-                        noteText = noteText.Replace("$rivereffectivestack", RennoRio.Business.Hand.GetStackDescription(RennoRio.Business.Hand.GetStackSizeGeneralization(ph.Hand.FlopEffectiveStack)));
+                        noteText = noteText.Replace("$rivereffectivestack", RennoRio.Business.Hand.GetStackDescription(RennoRio.Business.Hand.GetStackSizeGeneralization(ph.Hand.RiverEffectiveStack)));
                     }
                     else
                     {

@@ -147,14 +147,14 @@ Seat 6: Finn showed [Ah Qc] and lost with a pair of Queens
         [Fact]
         public void TheFormatterFillsTheTokensFromTheHand()
         {
-            Hand hand = Parse();
-            ReadDescription definition = Definition("$pfaction from $pfposition, $flopaction on $flopboard with $cardrange ($gamesize) and $winorlose", Filter("Raise"), Filter("Bet1"));
+            Hand hand = HandHistoryParser.Parse(History.Replace("$4", "$25").Replace("$35.50", "$77.50")); // 97 BB behind on the flop, 72 on the turn and river
+            ReadDescription definition = Definition("$pfaction from $pfposition, $flopaction on $flopboard with $cardrange ($gamesize) and $winorlose at $flopeffectivestack/$turneffectivestack/$rivereffectivestack", Filter("Raise"), Filter("Bet1"));
             NoteDetails note = Notes(hand, definition).Single();
             NoteFormatter formatter = new NoteFormatter(WordMappings.LoadFromFile(Path.Combine(ModelBehindGate.NewFolder(), "defaultmappings.xml")), false);
 
             string text = formatter.GetFormattedOutput(note, hand.PlayersByName[note.PlayerName].CurrentHand);
 
-            Assert.Equal("raise from Under the Gun, bet on Q72r with {QQ} (6m) and won", text);
+            Assert.Equal("raise from Under the Gun, bet on Q72r with {QQ} (6m) and won at 75+ BB/25-75 BB/25-75 BB", text);
         }
     }
 }
