@@ -33,7 +33,7 @@ namespace NoteCaddy.Business
                 {
                     if (this.cyborgNotes.ContainsKey(playerID))
                     {
-                        retVal = this.cyborgNotes[playerID];
+                        retVal = new List<NoteDetails>(this.cyborgNotes[playerID]);
                     }
                 }
             }
