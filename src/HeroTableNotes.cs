@@ -57,6 +57,7 @@ namespace NoteCaddy.Business
 							Logger.WriteLog("Clearing HERO notes from table: " + remove + " due to inactivity", false);
 							TableNotes.Remove(remove);
 							TableLastNotes.Remove(remove);
+							HeroHands.Remove(remove);
 						}
 					}
 				}
@@ -132,6 +133,7 @@ namespace NoteCaddy.Business
 			}
 			catch (Exception ex)
 			{
+				Logger.WriteError("Exception pulling hero note history hands: " + ex.Message + "\r\n" + ex.StackTrace);
 				return new List<string>();
 			}
 		}
@@ -192,14 +194,14 @@ namespace NoteCaddy.Business
 			lock (lockObj)
 			{
 				if (TableNotes.ContainsKey(tableName))
-					return TableNotes[tableName];
+					return TableNotes[tableName].ToList();
 				else
 				{
 					if (tableName.Contains("("))
 					{
 						string shortname = tableName.Substring(0, tableName.IndexOf("(")).Trim();
 						if (TableNotes.ContainsKey(shortname))
-							return TableNotes[shortname];
+							return TableNotes[shortname].ToList();
 						else
 							return new List<NoteDetails>();
 					}
