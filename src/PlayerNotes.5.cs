@@ -184,10 +184,13 @@ namespace NoteCaddy.Business
                 }
                 try
                 {
-                    var playersToRemove = playerTableNotes.Where(n => (DateTime.Now - n.TimeAdded).TotalMinutes > 1);
-                    foreach (var plr in playersToRemove.ToArray())
+                    lock (playerTableNoteLock)
                     {
-                        playerTableNotes.Remove(plr);
+                        var playersToRemove = playerTableNotes.Where(n => (DateTime.Now - n.TimeAdded).TotalMinutes > 1);
+                        foreach (var plr in playersToRemove.ToArray())
+                        {
+                            playerTableNotes.Remove(plr);
+                        }
                     }
                 }
                 catch
