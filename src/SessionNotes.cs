@@ -207,10 +207,10 @@ namespace NoteCaddy.Business
                 {
                     PlayerHands.Remove(pair.Key);
                 }
-            }
 
-            if (!TableSessionStates.ContainsKey(tableName)) { TableSessionStates.Add(tableName, "Since " + DateTime.Now.ToShortTimeString()); }
-            else { TableSessionStates[tableName] = "Since " + DateTime.Now.ToShortTimeString(); }
+                if (!TableSessionStates.ContainsKey(tableName)) { TableSessionStates.Add(tableName, "Since " + DateTime.Now.ToShortTimeString()); }
+                else { TableSessionStates[tableName] = "Since " + DateTime.Now.ToShortTimeString(); }
+            }
         }
 
         public void ClearTableSessionNotes()
@@ -290,25 +290,34 @@ namespace NoteCaddy.Business
 
         public void LastTableMinutes(int minutes)
         {
-            foreach (PlayerAtTable table in TableLastNotes.Keys.ToList())
+            lock (lockObj)
             {
-                LastTableMinutes(table.TableName, minutes);
+                foreach (PlayerAtTable table in TableLastNotes.Keys.ToList())
+                {
+                    LastTableMinutes(table.TableName, minutes);
+                }
             }
         }
 
         public void EntireTableSession()
         {
-            foreach (PlayerAtTable table in TableLastNotes.Keys.ToList())
+            lock (lockObj)
             {
-                EntireTableSession(table.TableName);
+                foreach (PlayerAtTable table in TableLastNotes.Keys.ToList())
+                {
+                    EntireTableSession(table.TableName);
+                }
             }
         }
 
         public void SetAllNotes()
         {
-            foreach (PlayerAtTable table in TableLastNotes.Keys.ToList())
+            lock (lockObj)
             {
-                SetAllNotes(table.TableName);
+                foreach (PlayerAtTable table in TableLastNotes.Keys.ToList())
+                {
+                    SetAllNotes(table.TableName);
+                }
             }
         }
 
