@@ -172,8 +172,9 @@ namespace NoteCaddy.Business
                         GlobalController.TimeApplyingDefinitions += (decimal)runTime.TotalSeconds;
 
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        Logger.WriteError("error gathering notes for player " + p.Name + " in hand " + e.Hand.HandNumber + ": " + ex.Message + "\r\n" + ex.StackTrace);
                     }
                 }
 
@@ -430,8 +431,9 @@ namespace NoteCaddy.Business
 
                         notes.Add(det);
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        Logger.WriteError("error applying definition " + definition.Name + " to player " + ph.TablePlayer.Name + ": " + ex.Message + "\r\n" + ex.StackTrace);
                     }
                     finally
                     {
