@@ -543,7 +543,7 @@ namespace NoteCaddy.Business
 
                if (details.Definition != null && details.Definition.IsCyborgNote && noteText.EndsWith(" w "))
                    {
-                       output = output.Replace(" w ", "");
+                       output = output.Remove(output.LastIndexOf(" w "));
                    }
                    return output;
             }
