@@ -3,9 +3,13 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using RennoRio.Business;
 using RennoRio.Business.Database;
+using System.Windows;
 
 namespace NoteCaddy.Business
 {
+    /// <summary>
+    /// Caches player notes for quick access
+    /// </summary>
     // Class used to handle all the cached data for the current server
     public partial class NoteCache
     {
