@@ -607,7 +607,7 @@ namespace NoteCaddy.Business {
 
 			// Active rules are removed by matching description, so any other active rule with the
 			// same description is removed as well.
-			foreach (string fuckYou in BrokenColorDefinitions) ActiveColorDefinitions.RemoveWhere(d => d.Description == fuckYou);
+			foreach (string brokenDescription in BrokenColorDefinitions) ActiveColorDefinitions.RemoveWhere(d => d.Description == brokenDescription);
 
 			foreach (ReadDescription rd in from d in AllNoteDefinitions where d.IsActive select d) {
 				if (rd.IsComposite) {
@@ -627,7 +627,7 @@ namespace NoteCaddy.Business {
 			}
 
 			// Removes every active definition whose name is in the broken list.
-			foreach (string fuckYou in BrokenNoteDefinitions) ActiveNoteDefinitions.RemoveWhere(d => d.Name == fuckYou);
+			foreach (string brokenName in BrokenNoteDefinitions) ActiveNoteDefinitions.RemoveWhere(d => d.Name == brokenName);
 		}
 
 
