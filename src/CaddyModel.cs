@@ -467,16 +467,16 @@ namespace NoteCaddy.Business {
 
 				// An embedded install with no definitions starts a download. The key 4 with an
 				// empty list is passed as it stands to DefinitionDownloader, and
-				// ddl_ProgressChanged reloads definitions and restarts note taking when progress
+				// downloader_ProgressChanged reloads definitions and restarts note taking when progress
 				// reaches 100.
 				if (AllNoteDefinitions.Count == 0 && IsEmbedded) {
 					Dictionary<long, List<long>> freeDefinitions = new Dictionary<long, List<long>>();
 
 					freeDefinitions.Add(4, new List<long>());
 
-					DefinitionDownloader ddl = new DefinitionDownloader(this, freeDefinitions);
-					ddl.ProgressChanged += new ProgressChangedEventHandler(ddl_ProgressChanged);
-					ddl.RunWorkerAsync();
+					DefinitionDownloader downloader = new DefinitionDownloader(this, freeDefinitions);
+					downloader.ProgressChanged += new ProgressChangedEventHandler(downloader_ProgressChanged);
+					downloader.RunWorkerAsync();
 				}
 
 				// Sequences are rebuilt asynchronously, and IsGlobalSequencesLoaded stays false
@@ -1438,7 +1438,7 @@ namespace NoteCaddy.Business {
 		/// When progress reaches 100, the downloaded definitions are loaded, notes and statistics
 		/// are reset, and note taking is started; any failure is ignored.
 		/// </summary>
-		private void ddl_ProgressChanged(object sender, ProgressChangedEventArgs e) {
+		private void downloader_ProgressChanged(object sender, ProgressChangedEventArgs e) {
 			if (e.ProgressPercentage == 100) {
 				try {
 					LoadNoteDefinitions();
