@@ -1047,14 +1047,14 @@ namespace NoteCaddy.Business {
 		/// The library is cleared before it is replaced, so any reference still held to the old
 		/// instance is emptied too.
 		/// </summary>
-		private void AsynchStop(object o) {
+		private void AsynchStop(object isReset) {
 			if (NoteTaker != null) NoteTaker.Stop();
 
 			NoteTaker = null;
 			RennoRio.Business.GlobalController.PlayerLibrary.Clear();
 			RennoRio.Business.GlobalController.PlayerLibrary = new RennoRio.Business.PlayerLibrary();
 
-			if (o != null && (bool)o) {
+			if (isReset != null && (bool)isReset) {
 				if (notesReset != null) notesReset(this, new EventArgs());
 			}
 		}
@@ -1357,11 +1357,11 @@ namespace NoteCaddy.Business {
 		/// <summary>
 		/// Errors go to the error log, to the main log and to GlobalController.ErrorOccurred.
 		/// </summary>
-		private void _LogExternalError(object o) {
+		private void _LogExternalError(object error) {
 			try {
-				Logger.WriteError(o.ToString());
-				Logger.WriteLog(o.ToString(), true);
-				GlobalController.ErrorOccurred(o.ToString());
+				Logger.WriteError(error.ToString());
+				Logger.WriteLog(error.ToString(), true);
+				GlobalController.ErrorOccurred(error.ToString());
 			} catch { }
 		}
 
@@ -1371,9 +1371,9 @@ namespace NoteCaddy.Business {
 			} catch { }
 		}
 
-		private void _LogExternal(object o) {
+		private void _LogExternal(object message) {
 			try {
-				Logger.WriteLog(o.ToString(), false);
+				Logger.WriteLog(message.ToString(), false);
 			} catch { }
 		}
 		#endregion
