@@ -581,12 +581,12 @@ namespace NoteCaddy.Business {
 		/// saved here.
 		/// </summary>
 		public void FindBrokenDefinitions() {
-			List<string> allStatNames = new List<string>();
-			List<string> hm2StatNames = new List<string>();
+			List<string> statNames = new List<string>();
+			List<string> statDisplayNames = new List<string>();
 
 			foreach (HM2Stat stat in HM2Stats) {
-				allStatNames.Add(stat.Name);
-				hm2StatNames.Add(stat.DisplayName);
+				statNames.Add(stat.Name);
+				statDisplayNames.Add(stat.DisplayName);
 			}
 
 			BrokenColorDefinitions = new List<string>();
@@ -597,7 +597,7 @@ namespace NoteCaddy.Business {
 				// breaks only when none of them match; a rule with ranges on VPIP and on an
 				// unknown stat stays active.
 				if (cd.ColorStatRanges.Count > 0) {
-					if (cd.ColorStatRanges.Where(r => allStatNames.Contains(r.StatName)).Count() == 0) {
+					if (cd.ColorStatRanges.Where(r => statNames.Contains(r.StatName)).Count() == 0) {
 						cd.IsInactive = true;
 						InactiveColorDefinitions.Add(cd);
 						if (!BrokenColorDefinitions.Contains(cd.Description)) BrokenColorDefinitions.Add(cd.Description);
@@ -611,12 +611,12 @@ namespace NoteCaddy.Business {
 
 			foreach (ReadDescription rd in from d in AllNoteDefinitions where d.IsActive select d) {
 				if (rd.IsComposite) {
-					var list = GetUsedHEMStats(rd.CompositeExpression);
+					var usedStats = GetUsedHEMStats(rd.CompositeExpression);
 
 					// The first unknown stat is enough; the loop breaks so that a definition is
 					// added to the inactive list only once.
-					foreach (string item in list) {
-						if (!allStatNames.Contains(item) && !hm2StatNames.Contains(item)) {
+					foreach (string item in usedStats) {
+						if (!statNames.Contains(item) && !statDisplayNames.Contains(item)) {
 							rd.IsActive = false;
 							if (!BrokenNoteDefinitions.Contains(rd.Name)) BrokenNoteDefinitions.Add(rd.Name);
 							InactiveNoteDefinitions.Add(rd);
