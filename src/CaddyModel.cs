@@ -921,18 +921,18 @@ namespace NoteCaddy.Business {
 					AllNoteDefinitions[i] = definition;
 
 					for (int j = 0; j < ActiveNoteDefinitions.Count; j++) {
-						ReadDescription rd2 = ActiveNoteDefinitions[j];
+						ReadDescription activeDefinition = ActiveNoteDefinitions[j];
 
-						if (rd2.Name.In(originalName, definition.Name)) {
-							if (rd2 != definition) ActiveNoteDefinitions[j] = definition;
+						if (activeDefinition.Name.In(originalName, definition.Name)) {
+							if (activeDefinition != definition) ActiveNoteDefinitions[j] = definition;
 						}
 					}
 
 					for (int j = 0; j < InactiveNoteDefinitions.Count; j++) {
-						ReadDescription rd2 = InactiveNoteDefinitions[j];
+						ReadDescription inactiveDefinition = InactiveNoteDefinitions[j];
 
-						if (rd2.Name.In(originalName, definition.Name)) {
-							if (rd2 != definition) InactiveNoteDefinitions[j] = definition;
+						if (inactiveDefinition.Name.In(originalName, definition.Name)) {
+							if (inactiveDefinition != definition) InactiveNoteDefinitions[j] = definition;
 						}
 					}
 				}
