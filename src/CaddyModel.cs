@@ -950,7 +950,6 @@ namespace NoteCaddy.Business {
 		/// definitionCreated is raised with the reloaded object of that name.
 		/// </summary>
 		public void SaveDefinitionAs(ReadDescription definition) {
-			XmlSerializer serializer = new XmlSerializer(typeof(ReadDescription));
 			bool isUpdate = File.Exists(DefinitionPath + @"\" + definition.Name + ".xml");
 
 			if (!isUpdate) {
@@ -1310,7 +1309,6 @@ namespace NoteCaddy.Business {
 
 				// A save failure for one definition is ignored so that the rest are still reset.
 				try {
-					XmlSerializer serializer = new XmlSerializer(typeof(ReadDescription));
 					if (!DefinitionPath.ToLower().In("", "c:\\", "d:\\")) rd.SaveToFile(DefinitionPath + "\\" + rd.Name);
 				} catch { }
 			}
