@@ -493,20 +493,18 @@ namespace NoteCaddy.Business {
 		private List<string> GetUsedHEMStats(string compositeExpression) {
 			List<string> hemStats = new List<string>();      //create a list to sore the result. 
 
-			string expression = compositeExpression;  //get the expression
-
-			int index = expression.IndexOf("HEM.");  //get index of every occurance of HEM. token.
+			int index = compositeExpression.IndexOf("HEM.");  //get index of every occurance of HEM. token.
 
 			while (index != -1) {
 				string hemToken = "";
 
 				// The quoted form runs to the next double quote; the unquoted form stops at the
 				// first character that is not a letter, digit or underscore.
-				if (expression[index + 4] == '"') {
+				if (compositeExpression[index + 4] == '"') {
 					int startIndex = index + 5;
-					int endIndex = expression.IndexOf('"', startIndex);
+					int endIndex = compositeExpression.IndexOf('"', startIndex);
 
-					hemToken = "\"" + expression.Substring(startIndex, endIndex - startIndex) + "\"";
+					hemToken = "\"" + compositeExpression.Substring(startIndex, endIndex - startIndex) + "\"";
 				} else {
 					for (int i = index + 4; i < compositeExpression.Length; i++) {
 						char nextChar = compositeExpression[i];
@@ -520,7 +518,7 @@ namespace NoteCaddy.Business {
 
 				// Searching from index + 1 finds every occurrence; an expression without HEM.
 				// gives an empty list.
-				index = expression.IndexOf("HEM.", index + 1);  //go searching for next HEM tohen
+				index = compositeExpression.IndexOf("HEM.", index + 1);  //go searching for next HEM tohen
 			}
 
 			return hemStats;
