@@ -1223,12 +1223,10 @@ namespace NoteCaddy.Business {
 		/// instance.
 		/// </summary>
 		public NoteTaker GetTaskNoteTaker(ObservableCollection<ReadDescription> definitions) {
-			NoteTaker nt = new NoteTaker(this, Settings.ThreadCount, definitions, NoteFormatter, Databases, false, Settings.EnableLogging, Settings.UseFilters, Settings.IncludeTournamentHands, Settings.IncludeCashHands,
+			return new NoteTaker(this, Settings.ThreadCount, definitions, NoteFormatter, Databases, false, Settings.EnableLogging, Settings.UseFilters, Settings.IncludeTournamentHands, Settings.IncludeCashHands,
 				Settings.AllowedSites, Settings.AllowedStakes, Settings.Vips, Settings.Blacks, ActiveColorDefinitions.ToList(), Settings.SortNotesByStreet, Settings.IsProcessHeroReads, Settings.PT3Compression, Settings.HighlightNotes,
 				Settings.IsShowPercentage, Settings.AddSpaceBetweenGroups, Settings.IsProcessHoldem, Settings.IsProcessOmaha, Settings.TurboMode2, Settings.MinimumDate, Settings.MaximumDate,
 				Settings.ImplicitWeaknessSparkValue, Settings.ImplicitStrengthSparkValue, IsEmbedded, false);
-
-			return nt;
 		}
 
 		/// <summary>
@@ -1236,11 +1234,9 @@ namespace NoteCaddy.Business {
 		/// DirectoryInfo; indexing databases[0] throws when the list is empty.
 		/// </summary>
 		public NoteTaker GetTaskNoteTaker(ObservableCollection<ReadDescription> definitions, string directory) {
-			NoteTaker nt = new NoteTaker(this, new List<AbstractPostgre> { databases[0] }, Settings.ThreadCount, definitions, Settings.EnableLogging, new DirectoryInfo(directory),
+			return new NoteTaker(this, new List<AbstractPostgre> { databases[0] }, Settings.ThreadCount, definitions, Settings.EnableLogging, new DirectoryInfo(directory),
 				ActiveColorDefinitions.ToList(), Settings.SortNotesByStreet, Settings.IsProcessHeroReads, Settings.PT3Compression, Settings.HighlightNotes, Settings.IsShowPercentage, Settings.AddSpaceBetweenGroups,
 				Settings.ImplicitWeaknessSparkValue, Settings.ImplicitStrengthSparkValue, IsEmbedded, NoteFormatter);
-
-			return nt;
 		}
 
 		/// <summary>
