@@ -657,7 +657,7 @@ namespace NoteCaddy.Business {
 				def.requestStatValue += new EventHandler<HM2StatValueRequestEventArgs>(cd_requestStatValue);
 			}
 
-			GlobalController.ActiveColorDefinitions = new List<ColorDefinition>(ActiveColorDefinitions.ToList());
+			GlobalController.ActiveColorDefinitions = new List<ColorDefinition>(ActiveColorDefinitions);
 		}
 
 		/// <summary>
