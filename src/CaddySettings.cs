@@ -799,7 +799,7 @@ namespace NoteCaddy.Business
             try
             {
                 if (GlobalController.OutputPath == null)
-                    GlobalController.OutputPath = GlobalController.OutputPath = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+                    GlobalController.OutputPath = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
 
                 CaddySettings caddySettings = null;
                 Boolean isAddedLevel2 = false;
