@@ -878,7 +878,7 @@ namespace NoteCaddy.Business
 
                     foreach (string s in caddySettings.Groupings.Split(';'))
                     {
-                        GlobalController.OrderedPrefixes.Add(s.ToString(), i++);
+                        GlobalController.OrderedPrefixes.Add(s, i++);
                     }
 
                     GlobalController.IsForceDetailedGeneralStrength = caddySettings.IsForceSingleThreadedNoteMerging;
