@@ -802,7 +802,7 @@ namespace NoteCaddy.Business
                     GlobalController.OutputPath = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
 
                 CaddySettings caddySettings = null;
-                Boolean isAddedLevel2 = false;
+                Boolean isMPrefixAdded = false;
 
                 using (TextReader reader = new StreamReader(file))
                 {
@@ -890,11 +890,11 @@ namespace NoteCaddy.Business
                             GlobalController.OrderedPrefixes[key]++;
                         }
                         GlobalController.OrderedPrefixes.Add("M", 0);
-                        isAddedLevel2 = true;
+                        isMPrefixAdded = true;
                     }
                 }
 
-                if (isAddedLevel2)
+                if (isMPrefixAdded)
                 {
                     caddySettings.Save();
                 }
