@@ -32,12 +32,12 @@ namespace NoteCaddy.Business
                 TagCollection tc = null;
                 if (File.Exists(fileName))
                 {
-                    string s = File.ReadAllText(fileName);
-                    XmlSerializer o = new XmlSerializer(typeof(TagCollection));
+                    string contents = File.ReadAllText(fileName);
+                    XmlSerializer serializer = new XmlSerializer(typeof(TagCollection));
                     UTF8Encoding encoding = new UTF8Encoding();
-                    Byte[] buffer = encoding.GetBytes(s);
+                    Byte[] buffer = encoding.GetBytes(contents);
                     MemoryStream stream = new MemoryStream(buffer);
-                    tc = (TagCollection)o.Deserialize(stream);
+                    tc = (TagCollection)serializer.Deserialize(stream);
                 }
                 else
                 {
@@ -56,9 +56,9 @@ namespace NoteCaddy.Business
 
         public void SaveToFile(String fileName)
         {
-            XmlSerializer o = new XmlSerializer(typeof(TagCollection));
+            XmlSerializer serializer = new XmlSerializer(typeof(TagCollection));
             TextWriter tw = new StreamWriter(fileName);
-            o.Serialize(tw, this);
+            serializer.Serialize(tw, this);
             tw.Close();
         }
     }

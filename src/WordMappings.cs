@@ -29,11 +29,11 @@ namespace NoteCaddy.Business
             }
 
             string contents = File.ReadAllText(fileName);
-            XmlSerializer s = new XmlSerializer(typeof(WordMappings));
+            XmlSerializer serializer = new XmlSerializer(typeof(WordMappings));
             UTF8Encoding encoding = new UTF8Encoding();
             Byte[] buffer = encoding.GetBytes(contents);
             MemoryStream stream = new MemoryStream(buffer);
-            WordMappings wm = (WordMappings)s.Deserialize(stream);
+            WordMappings wm = (WordMappings)serializer.Deserialize(stream);
 
             return wm;
         }
@@ -54,9 +54,9 @@ namespace NoteCaddy.Business
                 fullPath = outputPath + "\\" + fileName;
             }
 
-            XmlSerializer s = new XmlSerializer(typeof(WordMappings));
+            XmlSerializer serializer = new XmlSerializer(typeof(WordMappings));
             TextWriter tw = new StreamWriter(fullPath);
-            s.Serialize(tw, this);
+            serializer.Serialize(tw, this);
             tw.Close();
         }
 
