@@ -33,9 +33,7 @@ namespace NoteCaddy.Business
             UTF8Encoding encoding = new UTF8Encoding();
             Byte[] buffer = encoding.GetBytes(contents);
             MemoryStream stream = new MemoryStream(buffer);
-            WordMappings wm = (WordMappings)serializer.Deserialize(stream);
-
-            return wm;
+            return (WordMappings)serializer.Deserialize(stream);
         }
 
         public void SaveToFile(string outputPath)
