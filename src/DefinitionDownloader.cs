@@ -15,7 +15,7 @@ namespace NoteCaddy.Business
     {
         private Dictionary<long, List<long>> definitionsToDownload;
 		private CaddyModel model;
-		private NoteDefinition[] list;
+		private NoteDefinition[] digestListing;
 
         public DefinitionDownloader(CaddyModel model, Dictionary<long, List<long>> definitionsToDownload)
         {
@@ -31,7 +31,7 @@ namespace NoteCaddy.Business
             {
 				AuthUpdateSoapClient client = new AuthUpdateSoapClient();
 				System.Net.ServicePointManager.Expect100Continue = false;
-				list = client.GetDigestListing();
+				digestListing = client.GetDigestListing();
 				List<DefinitionTag> alltags = client.GetAllDefinitionTags().ToList();
 				List<DefinitionTagType> taglist = client.GetAllDefinitionTagTypes().ToList();
 				List<long> distinctDownload = new List<long>();
@@ -51,10 +51,10 @@ namespace NoteCaddy.Business
 
 				ReportProgress(0, "Downloading 1 of " + distinctDownload.Count);
 				int idx = 0;
-				foreach (long l in distinctDownload)
+				foreach (long definitionID in distinctDownload)
 				{
 					ArrayOfLong seek = new ArrayOfLong();
-					seek.Add(l);
+					seek.Add(definitionID);
 					NoteDefinitionXML[] xmlList = client.GetNoteDefinitionsXml(seek);
 					if (xmlList.Length > 0)
 					{
@@ -62,15 +62,15 @@ namespace NoteCaddy.Business
 						byte[] xBytes = System.Text.Encoding.UTF8.GetBytes(ndx.XML);
 						MemoryStream ms = new MemoryStream(xBytes);
 						XmlSerializer ser = new XmlSerializer(typeof(ReadDescription));
-						ReadDescription d = (ReadDescription)ser.Deserialize(ms);
-						d.State = ReadDescriptionStates.inProgress;
-						foreach (DefinitionTag tag in alltags.Where(t => t.NoteDefinitionID == l))
+						ReadDescription definition = (ReadDescription)ser.Deserialize(ms);
+						definition.State = ReadDescriptionStates.inProgress;
+						foreach (DefinitionTag tag in alltags.Where(t => t.NoteDefinitionID == definitionID))
 						{
-							d.Tags.Add(taglist.First(tt => tt.ID == tag.TagType).Description);
+							definition.Tags.Add(taglist.First(tt => tt.ID == tag.TagType).Description);
 						}
 
-						d.Documentation = list.First(l1 => l1.ID == l).Description;
-						string shortName = d.Name + ".xml";
+						definition.Documentation = digestListing.First(listed => listed.ID == definitionID).Description;
+						string shortName = definition.Name + ".xml";
 						if (IsPlainFileName(shortName))
 						{
 							string fname = model.DefinitionPath + "\\" + shortName;
@@ -78,14 +78,14 @@ namespace NoteCaddy.Business
 							{
 								using (TextWriter writer = new StreamWriter(fname))
 								{
-									ser.Serialize(writer, d);
+									ser.Serialize(writer, definition);
 								}
 							}
 						}
 
-						if (!string.IsNullOrEmpty(d.DefaultPopup) && !string.IsNullOrEmpty(GlobalController.HemPopupsLocation))
+						if (!string.IsNullOrEmpty(definition.DefaultPopup) && !string.IsNullOrEmpty(GlobalController.HemPopupsLocation))
 						{
-							AddDefinitionToPopup(d);
+							AddDefinitionToPopup(definition);
 						}
 						
 					}
