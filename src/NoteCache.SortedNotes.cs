@@ -14,8 +14,7 @@ namespace NoteCaddy.Business
     {
         private List<NoteDetails> GetSortedNotes(List<NoteDetails> notes)
         {
-            var _PriorityList = model.Settings.PriorityList.ToString<string>();
-            switch (_PriorityList)
+            switch (model.Settings.PriorityList.ToString<string>())
             {
                 case "priority;relevance;opportunities;alphabetical":
                     return
