@@ -33,7 +33,7 @@ namespace NoteCaddy.Business
 
         public List<NoteDetails> GetPlayerNotes(int playerID, RennoRio.Business.Database.AbstractPostgre db, string pokerGameType, int numberOfPlayers, string tourneyNumber, bool isImmediate, bool isCritical, bool isAllowHoldem, bool isAllowOmaha, int averageStackSize, int upperLimit, string tableName, bool isReallyFuckingImmediate = false)
         {
-            System.Globalization.CultureInfo oldCure = Thread.CurrentThread.CurrentCulture;
+            System.Globalization.CultureInfo oldCulture = Thread.CurrentThread.CurrentCulture;
             try
             {
                 Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("en-US");
@@ -110,7 +110,7 @@ namespace NoteCaddy.Business
                 throw(ex);
             } finally
             {
-                Thread.CurrentThread.CurrentCulture = oldCure;
+                Thread.CurrentThread.CurrentCulture = oldCulture;
             }
         }
 
