@@ -132,7 +132,7 @@ namespace NoteCaddy.Business
                     {
                         continue;
                     }
-                    string output2 = def.CompositeExpression;
+                    string resolvedExpression = def.CompositeExpression;
                     string expression = def.CompositeExpression;
                     int index = expression.IndexOf("NC.");
                     String currentItem;
@@ -165,12 +165,12 @@ namespace NoteCaddy.Business
                             if (nd.ShowOpportunities)
                             {
                                 output += "Replace: NC." + currentItem + " with " + nd.Success + "\r\n";
-                                output2 = Regex.Replace(output2, Regex.Escape("NC." + currentItem) + @"(?!\w)", (nd.Success).ToString());
+                                resolvedExpression = Regex.Replace(resolvedExpression, Regex.Escape("NC." + currentItem) + @"(?!\w)", (nd.Success).ToString());
                             }
                             else
                             {
                                 output += "Replace: NC." + currentItem + " with " + nd.Instances + "\r\n";
-                                output2 = Regex.Replace(output2, Regex.Escape("NC." + currentItem) + @"(?!\w)", (nd.Instances).ToString());
+                                resolvedExpression = Regex.Replace(resolvedExpression, Regex.Escape("NC." + currentItem) + @"(?!\w)", (nd.Instances).ToString());
                             }
                         }
                         else
@@ -178,7 +178,7 @@ namespace NoteCaddy.Business
                             if (def.IsUseZeroForNotFound)
                             {
                                 output += "NOT FOUND! Replace: NC." + currentItem + " with 0\r\n";
-                                output2 = Regex.Replace(output2, Regex.Escape("NC." + currentItem) + @"(?!\w)", "0");
+                                resolvedExpression = Regex.Replace(resolvedExpression, Regex.Escape("NC." + currentItem) + @"(?!\w)", "0");
                             }
                             else
                             {
@@ -194,19 +194,19 @@ namespace NoteCaddy.Business
                         continue;
                     }
 
-                    int index2 = expression.IndexOf("HEM.");
-                    while (index2 != -1)
+                    int hemIndex = expression.IndexOf("HEM.");
+                    while (hemIndex != -1)
                     {
                         currentItem = "";
-                        if (expression[index2 + 4] == '"')
+                        if (expression[hemIndex + 4] == '"')
                         {
-                            int start = index2 + 5;
+                            int start = hemIndex + 5;
                             int lastIndex = expression.IndexOf('"', start);
                             currentItem = "\"" + expression.Substring(start, lastIndex - start) + "\"";
                         }
                         else
                         {
-                            for (int i = index2 + 4; i < def.CompositeExpression.Length; i++)
+                            for (int i = hemIndex + 4; i < def.CompositeExpression.Length; i++)
                             {
                                 char c = def.CompositeExpression[i];
                                 if (!Char.IsLetterOrDigit(c) && c != '_')
@@ -227,7 +227,7 @@ namespace NoteCaddy.Business
                         if (args.IsFound)
                         {
                             output += "Replace: " + args.RequestedStat + " with " + args.ReturnedValue + "\r\n";
-                            output2 = Regex.Replace(output2, Regex.Escape("HEM." + currentItem) + @"(?!\w)", args.ReturnedValue.ToString());
+                            resolvedExpression = Regex.Replace(resolvedExpression, Regex.Escape("HEM." + currentItem) + @"(?!\w)", args.ReturnedValue.ToString());
                         }
                         else
                         {
@@ -236,30 +236,30 @@ namespace NoteCaddy.Business
                             break;
                         }
 
-                        index2 = expression.IndexOf("HEM.", index2 + 1);
+                        hemIndex = expression.IndexOf("HEM.", hemIndex + 1);
                     }
                     if (isFailed)
                     {
                         continue;
                     }
 
-                    output += "Expression: " + output2 + "\r\n";
+                    output += "Expression: " + resolvedExpression + "\r\n";
 
                     ExpressionParser ep = new ExpressionParser();
-                    double result = ep.Parse(output2, new System.Collections.Hashtable());
+                    double result = ep.Parse(resolvedExpression, new System.Collections.Hashtable());
                     output += "Result: " + result.ToString("0.00") + "\r\n";
-                    NoteDetails nd2 = new NoteDetails();
-                    nd2.ExpressionResult = result;
-                    nd2.Instances = (int)result;
-                    nd2.Prefix = def.Category;
-                    nd2.Opportunities = 100;
-                    nd2.Text = def.Output;
-                    nd2.Definition = def;
-                    nd2.ReadID = def.ID.ToString();
-                    nd2.ShowPrefix = true;
-                    nd2.ShowPercentage = true;
+                    NoteDetails compositeNote = new NoteDetails();
+                    compositeNote.ExpressionResult = result;
+                    compositeNote.Instances = (int)result;
+                    compositeNote.Prefix = def.Category;
+                    compositeNote.Opportunities = 100;
+                    compositeNote.Text = def.Output;
+                    compositeNote.Definition = def;
+                    compositeNote.ReadID = def.ID.ToString();
+                    compositeNote.ShowPrefix = true;
+                    compositeNote.ShowPercentage = true;
                     notes.RemoveWhere(n => n.Definition.Name == def.Name);
-                    notes.Add(nd2);
+                    notes.Add(compositeNote);
                 }
                 catch(Exception ex)
                 {
