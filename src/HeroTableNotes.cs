@@ -71,7 +71,6 @@ namespace NoteCaddy.Business
 			try
 			{
 				List<NoteDetails> tableNotes = new List<NoteDetails>();
-				List<NoteDetails> cachedNotes = new List<NoteDetails>();
 				Logger.WriteLog("Getting hero notes for table: " + tableName + ".  Total tables: " + TableNotes.Count, false);
 				tableNotes = this.GetTableNotes(tableName);
 				Logger.WriteLog("Found: " + tableNotes.Count + "notes step 1", false);
