@@ -85,8 +85,8 @@ namespace NoteCaddy.Business
 				if (KnownHeroIDs != null && KnownHeroIDs.Count > 0)
 				{
 					Player p = GlobalController.PlayerLibrary.GetPlayer(KnownHeroIDs[0], model.Databases[0]);
-					string notes = "";
-					NoteCache.SetCompositeNotes(p, retVal, model, out notes, "", null);
+					string noteLog = "";
+					NoteCache.SetCompositeNotes(p, retVal, model, out noteLog, "", null);
 				}
 
 				Logger.WriteLog("returning: " + retVal.Count + "notes", false);
