@@ -188,7 +188,7 @@ namespace NoteCaddy.Business
                 }
                 flopActionRange = "{" + flopActionOutput + "}";
 
-                string flopBetSetAsideFraction = "";
+                string flopBetAsPotFraction = "";
                 if (ph.FlopActions.Count > 0)
                 {
                     if (ph.FlopActions[0].MyAction.In( new [] { PostflopActions.Bet1, PostflopActions.Bet2, PostflopActions.Bet3, PostflopActions.Bet4, PostflopActions.Bet5 }))
@@ -197,28 +197,28 @@ namespace NoteCaddy.Business
 
                         if (fraction > 1m)
                         {
-                            flopBetSetAsideFraction = "over";
+                            flopBetAsPotFraction = "over";
                         }
                         else if (fraction > 0.9m)
                         {
-                            flopBetSetAsideFraction = "full";
+                            flopBetAsPotFraction = "full";
                         }
                         else if (fraction > 0.7m)
                         {
-                            flopBetSetAsideFraction = "3/4";
+                            flopBetAsPotFraction = "3/4";
                         }
                         else if (fraction > 0.4m)
                         {
-                            flopBetSetAsideFraction = "1/2";
+                            flopBetAsPotFraction = "1/2";
                         }
                         else
                         {
-                            flopBetSetAsideFraction = "1/4";
+                            flopBetAsPotFraction = "1/4";
                         }
                     }
                 }
 
-                string turnBetSetAsideFraction = "";
+                string turnBetAsPotFraction = "";
                 if (ph.TurnActions.Count > 0)
                 {
                     if (ph.TurnActions[0].MyAction.In(new []{PostflopActions.Bet1, PostflopActions.Bet2, PostflopActions.Bet3, PostflopActions.Bet4, PostflopActions.Bet5}))
@@ -227,23 +227,23 @@ namespace NoteCaddy.Business
 
                         if (fraction > 1m)
                         {
-                            turnBetSetAsideFraction = "over";
+                            turnBetAsPotFraction = "over";
                         }
                         else if (fraction > 0.9m)
                         {
-                            turnBetSetAsideFraction = "full";
+                            turnBetAsPotFraction = "full";
                         }
                         else if (fraction > 0.7m)
                         {
-                            turnBetSetAsideFraction = "3/4";
+                            turnBetAsPotFraction = "3/4";
                         }
                         else if (fraction > 0.4m)
                         {
-                            turnBetSetAsideFraction = "1/2";
+                            turnBetAsPotFraction = "1/2";
                         }
                         else
                         {
-                            turnBetSetAsideFraction = "1/4";
+                            turnBetAsPotFraction = "1/4";
                         }
                     }
                 }
@@ -312,7 +312,7 @@ namespace NoteCaddy.Business
                 riverActionRange = "{" + riverActionOutput + "}";
                 
 
-                string riverBetSetAsideFraction = "";
+                string riverBetAsPotFraction = "";
                 if (ph.RiverActions.Count > 0)
                 {
                     if (ph.RiverActions[0].MyAction.In( new [] { PostflopActions.Bet1, PostflopActions.Bet2, PostflopActions.Bet3, PostflopActions.Bet4, PostflopActions.Bet5 }))
@@ -321,23 +321,23 @@ namespace NoteCaddy.Business
 
                         if (fraction > 1m)
                         {
-                            riverBetSetAsideFraction = "over";
+                            riverBetAsPotFraction = "over";
                         }
                         else if (fraction > 0.9m)
                         {
-                            riverBetSetAsideFraction = "full";
+                            riverBetAsPotFraction = "full";
                         }
                         else if (fraction > 0.7m)
                         {
-                            riverBetSetAsideFraction = "3/4";
+                            riverBetAsPotFraction = "3/4";
                         }
                         else if (fraction > 0.4m)
                         {
-                            riverBetSetAsideFraction = "1/2";
+                            riverBetAsPotFraction = "1/2";
                         }
                         else
                         {
-                            riverBetSetAsideFraction = "1/4";
+                            riverBetAsPotFraction = "1/4";
                         }
                     }
                 }
@@ -535,11 +535,11 @@ namespace NoteCaddy.Business
                     winorlose = "won";
                 }
 
-                string output = noteText.Replace("$pfposition", posOutput).Replace("$distancefrombutton", ph.DistanceFromButton.ToString()).Replace("$enemypfposition", enemyPosOutput).Replace("$stacksize", RennoRio.Business.Hand.GetStackDescription(ph.StackClassification)).Replace("$cards", cards).Replace("$cardrange", cardrange).Replace("$enemycardrange", enemycardrange).Replace("$pfactionrange", pfactionrange).Replace("$pfraiseinbigblinds", pfRaiseInBigBlinds).Replace("$pfaction", pfAction).Replace("$flopboardrange", flopboardrange).Replace("$flopboard", flopBoardMod).Replace("$flophandrange", handFlopRange).Replace("$flophand", handFlop).Replace("$flopactionrange", flopActionRange).Replace("$flopaction", flopActionOutput).Replace("$turnboardrange", turnboardrange).Replace("$turnboard", turnBoardMod).Replace("$turnhandrange", handTurnRange).Replace("$turnhand", handTurn).Replace("$turnactionrange", turnActionRange).Replace("$turnaction", turnActionOutput).Replace("$riverboardrange", riverboardrange).Replace("$riverboard", riverBoardMod).Replace("$riverhandrange", handRiverRange).Replace("$riverhand", handRiver).Replace("$riveractionrange", riverActionRange).Replace("$riveraction", riverActionOutput).Replace("$flopbetaspotfraction", flopBetSetAsideFraction).Replace("$turnbetaspotfraction", turnBetSetAsideFraction).Replace("$riverbetaspotfraction", riverBetSetAsideFraction).Replace("$gamesize", gameSize).Replace("$flopposition", position).Replace("$bigblind", "bb" + bb).Replace("$winorlose", winorlose);
+                string output = noteText.Replace("$pfposition", posOutput).Replace("$distancefrombutton", ph.DistanceFromButton.ToString()).Replace("$enemypfposition", enemyPosOutput).Replace("$stacksize", RennoRio.Business.Hand.GetStackDescription(ph.StackClassification)).Replace("$cards", cards).Replace("$cardrange", cardrange).Replace("$enemycardrange", enemycardrange).Replace("$pfactionrange", pfactionrange).Replace("$pfraiseinbigblinds", pfRaiseInBigBlinds).Replace("$pfaction", pfAction).Replace("$flopboardrange", flopboardrange).Replace("$flopboard", flopBoardMod).Replace("$flophandrange", handFlopRange).Replace("$flophand", handFlop).Replace("$flopactionrange", flopActionRange).Replace("$flopaction", flopActionOutput).Replace("$turnboardrange", turnboardrange).Replace("$turnboard", turnBoardMod).Replace("$turnhandrange", handTurnRange).Replace("$turnhand", handTurn).Replace("$turnactionrange", turnActionRange).Replace("$turnaction", turnActionOutput).Replace("$riverboardrange", riverboardrange).Replace("$riverboard", riverBoardMod).Replace("$riverhandrange", handRiverRange).Replace("$riverhand", handRiver).Replace("$riveractionrange", riverActionRange).Replace("$riveraction", riverActionOutput).Replace("$flopbetaspotfraction", flopBetAsPotFraction).Replace("$turnbetaspotfraction", turnBetAsPotFraction).Replace("$riverbetaspotfraction", riverBetAsPotFraction).Replace("$gamesize", gameSize).Replace("$flopposition", position).Replace("$bigblind", "bb" + bb).Replace("$winorlose", winorlose);
 
                 details.OutputTokens = noteText.Replace(' ', '®');
 
-                details.OutputTokens = details.OutputTokens.Replace("$pfposition", posOutput).Replace("$distancefrombutton", ph.DistanceFromButton.ToString()).Replace("$enemypfposition", enemyPosOutput).Replace("$stacksize", RennoRio.Business.Hand.GetStackDescription(ph.StackClassification)).Replace("$cards", cards).Replace("$cardrange", cardrange).Replace("$enemycardrange", enemycardrange).Replace("$pfactionrange", pfactionrange).Replace("$pfraiseinbigblinds", pfRaiseInBigBlinds).Replace("$pfaction", pfAction).Replace("$flopboardrange", flopboardrange).Replace("$flopboard", flopBoardMod).Replace("$flophandrange", handFlopRange).Replace("$flophand", handFlop).Replace("$flopactionrange", flopActionRange).Replace("$flopaction", flopActionOutput).Replace("$turnboardrange", turnboardrange).Replace("$turnboard", turnBoardMod).Replace("$turnhandrange", handTurnRange).Replace("$turnhand", handTurn).Replace("$turnactionrange", turnActionRange).Replace("$turnaction", turnActionOutput).Replace("$riverboardrange", riverboardrange).Replace("$riverboard", riverBoardMod).Replace("$riverhandrange", handRiverRange).Replace("$riverhand", handRiver).Replace("$riveractionrange", riverActionRange).Replace("$riveraction", riverActionOutput).Replace("$flopbetaspotfraction", flopBetSetAsideFraction).Replace("$turnbetaspotfraction", turnBetSetAsideFraction).Replace("$riverbetaspotfraction", riverBetSetAsideFraction).Replace("$gamesize", gameSize).Replace("$flopposition", position).Replace("$bigblind", "bb" + bb).Replace("$winorlose", winorlose);
+                details.OutputTokens = details.OutputTokens.Replace("$pfposition", posOutput).Replace("$distancefrombutton", ph.DistanceFromButton.ToString()).Replace("$enemypfposition", enemyPosOutput).Replace("$stacksize", RennoRio.Business.Hand.GetStackDescription(ph.StackClassification)).Replace("$cards", cards).Replace("$cardrange", cardrange).Replace("$enemycardrange", enemycardrange).Replace("$pfactionrange", pfactionrange).Replace("$pfraiseinbigblinds", pfRaiseInBigBlinds).Replace("$pfaction", pfAction).Replace("$flopboardrange", flopboardrange).Replace("$flopboard", flopBoardMod).Replace("$flophandrange", handFlopRange).Replace("$flophand", handFlop).Replace("$flopactionrange", flopActionRange).Replace("$flopaction", flopActionOutput).Replace("$turnboardrange", turnboardrange).Replace("$turnboard", turnBoardMod).Replace("$turnhandrange", handTurnRange).Replace("$turnhand", handTurn).Replace("$turnactionrange", turnActionRange).Replace("$turnaction", turnActionOutput).Replace("$riverboardrange", riverboardrange).Replace("$riverboard", riverBoardMod).Replace("$riverhandrange", handRiverRange).Replace("$riverhand", handRiver).Replace("$riveractionrange", riverActionRange).Replace("$riveraction", riverActionOutput).Replace("$flopbetaspotfraction", flopBetAsPotFraction).Replace("$turnbetaspotfraction", turnBetAsPotFraction).Replace("$riverbetaspotfraction", riverBetAsPotFraction).Replace("$gamesize", gameSize).Replace("$flopposition", position).Replace("$bigblind", "bb" + bb).Replace("$winorlose", winorlose);
 
                if (details.Definition != null && details.Definition.IsCyborgNote && noteText.EndsWith(" w "))
                    {
