@@ -63,11 +63,11 @@ namespace NoteCaddy.Business
                             p.LastNotesModified = DateTime.Now;
                             Definition.TotalInstances -= noteDetails.Instances;
                             Definition.TotalOpportunities -= noteDetails.Opportunities;
-                            int returnValue = ((playerCount * 100) / players.Count);
-                            returnValue = returnValue / this.databases.Count;
-                            returnValue = (returnValue * 9) / 10;
-                            returnValue += (currentDatabase - 1) * 100 / this.databases.Count;
-                            ReportProgress(returnValue, "Removed " + noteDetails.ToString() + "");
+                            int percent = ((playerCount * 100) / players.Count);
+                            percent = percent / this.databases.Count;
+                            percent = (percent * 9) / 10;
+                            percent += (currentDatabase - 1) * 100 / this.databases.Count;
+                            ReportProgress(percent, "Removed " + noteDetails.ToString() + "");
 
                         }
                         playerCount++;
