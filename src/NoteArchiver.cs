@@ -24,7 +24,7 @@ namespace NoteCaddy.Business
         {
             Logger.WriteLog("starting safe point", false);
 
-            int curd = 0;
+            int databasesDone = 0;
 
             ExportedData sp = new ExportedData();
 
@@ -40,7 +40,7 @@ namespace NoteCaddy.Business
                 if (db.GetType() == typeof(Hm2Postgre))
                 {
                     DataTable notes = db.GetNoteSummary();
-                    int curn = 0;
+                    int notesDone = 0;
 
                     Logger.WriteLog("notes: " + notes.Rows.Count, false);
 
@@ -60,10 +60,10 @@ namespace NoteCaddy.Business
                         Logger.WriteLog("note: " + spNote.ToString(), false);
 
                         spDatabase.ExportedNotes.Add(spNote);
-                        curn += 1;
+                        notesDone += 1;
 
-                        percentage = curd * 100 / databases.Count;
-                        percentage += curn * 100 / notes.Rows.Count / databases.Count;
+                        percentage = databasesDone * 100 / databases.Count;
+                        percentage += notesDone * 100 / notes.Rows.Count / databases.Count;
 
                         if (percentage == 100)
                             percentage = 99;
@@ -72,7 +72,7 @@ namespace NoteCaddy.Business
                     }
                 }
 
-                curd += 1;
+                databasesDone += 1;
             }
 
             Logger.WriteLog("trying to save safe point", false);
