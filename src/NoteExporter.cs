@@ -54,7 +54,7 @@ namespace NoteCaddy.Business
 
                 StringBuilder sb = new StringBuilder();
 
-                int count = 0;
+                int databasesDone = 0;
                 foreach (AbstractPostgre db in databases)
                 {
                     DataTable notes = db.GetNoteSummary();
@@ -63,7 +63,7 @@ namespace NoteCaddy.Business
                               "Database: " + db.Name + "\tMax hand processed: " + db.MaximumCashHandProcessed + "\r\n" +
                               "------------------------------------------------------\r\n\r\n");
 
-                    int count2 = 1;
+                    int notesDone = 1;
                     foreach (DataRow dr in notes.Rows)
                     {
                         string note = "";
@@ -98,13 +98,13 @@ namespace NoteCaddy.Business
                                 }
                             }
                         }
-                        int percent = count * 100 / databases.Count;
+                        int percent = databasesDone * 100 / databases.Count;
 
-                        percent = percent + (count2 * 100 / (notes.Rows.Count * databases.Count));
+                        percent = percent + (notesDone * 100 / (notes.Rows.Count * databases.Count));
                         this.ReportProgress(percent, "Exported " + note);
-                        ++count2;
+                        ++notesDone;
                     }
-                    ++count;
+                    ++databasesDone;
                 }
 
                 // write the output to disk
