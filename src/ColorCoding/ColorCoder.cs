@@ -175,10 +175,10 @@ namespace NoteCaddy.Business.ColorCoding
         /// <summary>
         /// defines the thread loop struct
         /// </summary>
-        /// <param name="_id">the worker id</param>
-        private void ThreadLoop(object _id)
+        /// <param name="workerId">the worker id</param>
+        private void ThreadLoop(object workerId)
         {
-            var id = (int)_id;
+            var id = (int)workerId;
 
             while (this.isRunning && !GlobalController.IsApplicationClosing)
             {
