@@ -62,7 +62,7 @@ namespace NoteCaddy.Business {
         }
 
         private void NoteSynchronizer_DoWork(object sender, DoWorkEventArgs e) {
-            List<string> list;
+            List<string> groupings;
             try {
                 Thread.CurrentThread.CurrentCulture = new CultureInfo("en-US");
                 while (!GameCoordinator.IsAuthenticationComplete && !GlobalController.IsApplicationClosing) {
@@ -72,16 +72,16 @@ namespace NoteCaddy.Business {
                     e.Result = true;
                     return;
                 }
-                list = new List<string>();
+                groupings = new List<string>();
                 foreach (KeyValuePair<string, int> prefix in GlobalController.OrderedPrefixes.OrderBy(o => o.Value)) {
-                    list.Add(prefix.Key);
+                    groupings.Add(prefix.Key);
                 }
                 switch (this.site) {
                     case Sites.PokerStars: {
                         this.synchronizer = new StarsSynchronizer(this.databases,
                                         this.notesFile,
                                         this.ptCompression,
-                                        list,
+                                        groupings,
                                         this.isShowPercentage,
                                         this.useGroupings,
                                         this.isLogging,
@@ -95,7 +95,7 @@ namespace NoteCaddy.Business {
                         this.synchronizer = new TiltSynchronizer(this.databases,
                                         this.notesFile,
                                         this.ptCompression,
-                                        list,
+                                        groupings,
                                         this.isShowPercentage,
                                         this.useGroupings,
                                         this.isLogging,
@@ -109,7 +109,7 @@ namespace NoteCaddy.Business {
                         this.synchronizer = new PartySynchronizer(this.databases,
                                         this.notesFile,
                                         this.ptCompression,
-                                        list,
+                                        groupings,
                                         this.isShowPercentage,
                                         this.useGroupings,
                                         this.isLogging,
@@ -123,7 +123,7 @@ namespace NoteCaddy.Business {
                         this.synchronizer = new OnGameSynchronizer(this.databases,
                                         this.notesFile,
                                         this.ptCompression,
-                                        list,
+                                        groupings,
                                         this.isShowPercentage,
                                         this.useGroupings,
                                         this.isLogging,
