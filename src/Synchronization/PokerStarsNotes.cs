@@ -19,13 +19,13 @@ namespace NoteCaddy.Business.Synchronization
         [XmlAttribute("version")]
         public int Version { get; set; }
         public List<label> labels { get; set; }
-        public List<note> znotes { get; set; }
+        public List<note> notes { get; set; }
 
         public PokerStarsNotes()
         {
             Version = 1;
             labels = new List<label>();
-            znotes = new List<note>();
+            notes = new List<note>();
         }
 
         public static PokerStarsNotes LoadFile(string fileName)
@@ -125,7 +125,7 @@ namespace NoteCaddy.Business.Synchronization
                                 continue;
                             }
                         }
-                        result.znotes.Add(new note() { label = label, Note = Descape(note), player = player, update = update });
+                        result.notes.Add(new note() { label = label, Note = Descape(note), player = player, update = update });
                     }
                 }
                 return result;
@@ -155,7 +155,7 @@ namespace NoteCaddy.Business.Synchronization
                 try // if the FileNotes list has been altered as the notes are being sorted may crash
                 {
                     noteList = new StringBuilder();
-                    foreach (note note in znotes.ToArray().OrderBy(z => z.player))
+                    foreach (note note in notes.ToArray().OrderBy(n => n.player))
                     {
                         int i;
                         if (int.TryParse(note.label, out i) && note.player != "") // do not allow tilt-15 come in (I think this smashed the nots file)

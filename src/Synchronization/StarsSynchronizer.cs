@@ -20,7 +20,7 @@ namespace NoteCaddy.Business.Synchronization
 
         protected override List<Player> AddNoteFilePlayers(List<Player> dbPlayers)
         {
-            foreach (PokerStarsNotes.note note in psNotes.znotes)
+            foreach (PokerStarsNotes.note note in psNotes.notes)
             {
                 if (dbPlayers.Where(l => l.Name == note.player).Count() == 0)
                 {
@@ -51,7 +51,7 @@ namespace NoteCaddy.Business.Synchronization
         protected override void PersistNoteFile(List<Player> players)
         {
             Logger.WriteLog("Saving stars note file");
-            psNotes.znotes.RemoveAll(n => players.Any(p => p.Name == n.player)); // notes on players in no database stay
+            psNotes.notes.RemoveAll(n => players.Any(p => p.Name == n.player)); // notes on players in no database stay
             foreach (Player player in players)
             {
                 try
@@ -73,7 +73,7 @@ namespace NoteCaddy.Business.Synchronization
                     }
                     if (note.Note != "" || note.label != "-1") // -1: no label
                     {
-                        psNotes.znotes.Add(note);
+                        psNotes.notes.Add(note);
                     }
                 }
                 catch(Exception ex)

@@ -222,7 +222,7 @@ Seat 3: Cid (big blind) folded before Flop
 
             PokerStarsNotes notes = PokerStarsNotes.LoadFile(file);
             Assert.Equal("", notes.labels.Single().Text);
-            Assert.Equal("Ben", notes.znotes.Single().player); // Ann and Cid have neither label nor text here
+            Assert.Equal("Ben", notes.notes.Single().player); // Ann and Cid have neither label nor text here
         }
 
         /// <summary>
@@ -278,7 +278,7 @@ Seat 3: Cid (big blind) folded before Flop
             switch (site)
             {
                 case Sites.PokerStars:
-                    notes = PokerStarsNotes.LoadFile(file).znotes.Select(n => new KeyValuePair<string, string>(n.player, n.Note));
+                    notes = PokerStarsNotes.LoadFile(file).notes.Select(n => new KeyValuePair<string, string>(n.player, n.Note));
                     break;
                 case Sites.FullTilt:
                     notes = FullTiltNotes.LoadFile(file).NOTES.Select(n => new KeyValuePair<string, string>(n.PlayerId, n.Text));
