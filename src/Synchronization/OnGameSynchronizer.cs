@@ -25,9 +25,9 @@ namespace NoteCaddy.Business.Synchronization
             {
                 if (dbPlayers.Where(l => l.Name == ogp.Name).Count() == 0)
                 {
-                    foreach (AbstractPostgre databasePair in databases)
+                    foreach (AbstractPostgre database in databases)
                     {
-                        Player player = GlobalController.PlayerLibrary.GetPlayer(ogp.Name, Sites.OnGame, databasePair);
+                        Player player = GlobalController.PlayerLibrary.GetPlayer(ogp.Name, Sites.OnGame, database);
                         if (player != null)
                         {
                             player.ClientNotes = new ClientNotes { ColorCode = ogp.Class, Text = ogp.Notes, TimeStamp = ogp.TimeStamp };

@@ -23,9 +23,9 @@ namespace NoteCaddy.Business.Synchronization
             {
                 if (dbPlayers.Where(l => l.Name == note.Player).Count() == 0)
                 {
-                    foreach (AbstractPostgre databasePair in databases)
+                    foreach (AbstractPostgre database in databases)
                     {
-                        Player player = GlobalController.PlayerLibrary.GetPlayer(note.Player, Sites.Party, databasePair);
+                        Player player = GlobalController.PlayerLibrary.GetPlayer(note.Player, Sites.Party, database);
                         if (player != null)
                         {
                             player.ClientNotes = new ClientNotes {Text = note.Note };

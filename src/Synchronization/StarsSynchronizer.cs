@@ -24,9 +24,9 @@ namespace NoteCaddy.Business.Synchronization
             {
                 if (dbPlayers.Where(l => l.Name == note.player).Count() == 0)
                 {
-                    foreach (AbstractPostgre databasePair in databases)
+                    foreach (AbstractPostgre database in databases)
                     {
-                        Player player = GlobalController.PlayerLibrary.GetPlayer(note.player, Sites.PokerStars, databasePair);
+                        Player player = GlobalController.PlayerLibrary.GetPlayer(note.player, Sites.PokerStars, database);
                         if (player != null)
                         {
                             player.ClientNotes = new ClientNotes {ColorCode = note.label, Text = note.Note, TimeStamp = note.update };

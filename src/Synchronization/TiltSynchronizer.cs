@@ -23,9 +23,9 @@ namespace NoteCaddy.Business.Synchronization
             {
                 if (dbPlayers.Where(l => l.Name == note.PlayerId).Count() == 0)
                 {
-                    foreach (AbstractPostgre databasePair in databases)
+                    foreach (AbstractPostgre database in databases)
                     {
-                        Player player = GlobalController.PlayerLibrary.GetPlayer(note.PlayerId, Sites.FullTilt, databasePair);
+                        Player player = GlobalController.PlayerLibrary.GetPlayer(note.PlayerId, Sites.FullTilt, database);
                         if (player != null)
                         {
                             player.ClientNotes = new ClientNotes { ColorCode = note.ColourIx??("-1"), Text = note.Text };
