@@ -32,10 +32,10 @@ namespace NoteCaddy.Business.Synchronization
                     {
                         // the property units should be [player].[class TYPE].[player].
 
-                        int indexOfFirstDot = line.IndexOf('.', line.IndexOf('.') + 1) + 1;
+                        int playerNameStart = line.IndexOf('.', line.IndexOf('.') + 1) + 1;
                         int indexOfFirstEquals = line.IndexOf('=');
 
-                        string playerName = line.Substring(indexOfFirstDot, indexOfFirstEquals - indexOfFirstDot).Replace(@"\ ", " ");
+                        string playerName = line.Substring(playerNameStart, indexOfFirstEquals - playerNameStart).Replace(@"\ ", " ");
 
                         string value = "";
 
