@@ -63,8 +63,7 @@ namespace NoteCaddy.Business.Synchronization
             {
                 // load the XML notefile into an object (my class above) for easier data manipulation
                 XmlSerializer serializer = new XmlSerializer(typeof(FullTiltNotes));
-                FullTiltNotes result = (FullTiltNotes)serializer.Deserialize(reader);
-                return result;
+                return (FullTiltNotes)serializer.Deserialize(reader);
             }
         }
 
