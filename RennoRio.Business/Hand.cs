@@ -103,9 +103,9 @@ namespace RennoRio.Business
     /// </summary>
     public class BoardTexture
     {
-        public FlushDraws flopflushDraw { get; set; }
-        public FlushDraws TurnflushAlpha { get; set; }
-        public FlushDraws RiverflushAlpha { get; set; }
+        public FlushDraws FlopFlushDraw { get; set; }
+        public FlushDraws TurnFlushDraw { get; set; }
+        public FlushDraws RiverFlushDraw { get; set; }
     }
 
     /// <summary>

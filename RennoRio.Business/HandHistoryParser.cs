@@ -367,9 +367,9 @@ namespace RennoRio.Business
                 int size = maxSeats > 0 ? maxSeats : n;
                 hand.GameSize = size <= 2 ? GameSizes.HeadsUp : size <= 6 ? GameSizes.SixMax : GameSizes.FullRing;
                 int[] flop = HandAnalysis.ParseCards(hand.FlopBoard), turn = HandAnalysis.ParseCards(hand.TurnBoard), river = HandAnalysis.ParseCards(hand.RiverBoard);
-                hand.BoardTexture.flopflushDraw = HandAnalysis.Texture(flop);
-                hand.BoardTexture.TurnflushAlpha = HandAnalysis.Texture(turn);
-                hand.BoardTexture.RiverflushAlpha = HandAnalysis.Texture(river);
+                hand.BoardTexture.FlopFlushDraw = HandAnalysis.Texture(flop);
+                hand.BoardTexture.TurnFlushDraw = HandAnalysis.Texture(turn);
+                hand.BoardTexture.RiverFlushDraw = HandAnalysis.Texture(river);
 
                 for (int i = 0; i < n; i++)
                 {

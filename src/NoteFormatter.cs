@@ -365,7 +365,7 @@ namespace NoteCaddy.Business
                 {
                     var boardParts = ph.Hand.FlopBoard.Split(' ');
                     flopBoardMod =boardParts[0][0].ToString() + boardParts[1][0] + boardParts[2][0];
-                    switch (ph.Hand.BoardTexture.flopflushDraw)
+                    switch (ph.Hand.BoardTexture.FlopFlushDraw)
                     {
                         case FlushDraws.FlushDrawHigh:
                             flopBoardMod += "r";
@@ -387,7 +387,7 @@ namespace NoteCaddy.Business
                 {
                     var boardParts = ph.Hand.TurnBoard.Split(' ');
                     turnBoardMod = flopBoardMod + boardParts[3][0];
-                    switch (ph.Hand.BoardTexture.TurnflushAlpha)
+                    switch (ph.Hand.BoardTexture.TurnFlushDraw)
                     {
                         case FlushDraws.FlushDrawRed:
                             turnBoardMod += "ss";
@@ -409,7 +409,7 @@ namespace NoteCaddy.Business
                 {
                     var boardParts = ph.Hand.RiverBoard.Split(' ');
                     riverBoardMod = turnBoardMod + boardParts[4][0];
-                    switch (ph.Hand.BoardTexture.RiverflushAlpha)
+                    switch (ph.Hand.BoardTexture.RiverFlushDraw)
                     {
                         case FlushDraws.FlushDrawWhite:
                         case FlushDraws.FlushDrawLow:

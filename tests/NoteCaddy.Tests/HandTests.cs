@@ -123,7 +123,7 @@ Seat 2: Lou (big blind) folded before Flop";
                 new object[] { hand.GameType, hand.GameSize, hand.Table.TableType, hand.Table.Site, hand.Table.Name, hand.BigBlind, hand.PlayersDealtCount });
             Assert.Equal(new[] { "Ks 7h 2c", "Ks 7h 2c 9h", "Ks 7h 2c 9h 3h" }, new[] { hand.FlopBoard, hand.TurnBoard, hand.RiverBoard });
             Assert.Equal(new[] { FlushDraws.FlushDrawHigh, FlushDraws.FlushDrawRed, FlushDraws.FlushDrawBloss },
-                new[] { hand.BoardTexture.flopflushDraw, hand.BoardTexture.TurnflushAlpha, hand.BoardTexture.RiverflushAlpha });
+                new[] { hand.BoardTexture.FlopFlushDraw, hand.BoardTexture.TurnFlushDraw, hand.BoardTexture.RiverFlushDraw });
             Assert.Equal(new[] { 3, 2, 2 }, new[] { hand.PlayersSawFlop, hand.PlayersSawTurn, hand.PlayersSawRiver });
             Assert.Equal(89m, hand.FlopEffectiveStack);
 
@@ -178,7 +178,7 @@ Seat 2: Lou (big blind) folded before Flop";
             Assert.Equal(new object[] { GameTypes.Omaha, GameSizes.FullRing, TableTypes.Tournament, 30m, 4 },
                 new object[] { hand.GameType, hand.GameSize, hand.Table.TableType, hand.BigBlind, hand.PlayersDealtCount });
             Assert.False(hand.PlayersByName.ContainsKey("Ivy"));
-            Assert.Equal(FlushDraws.FlushDrawRed, hand.BoardTexture.TurnflushAlpha);
+            Assert.Equal(FlushDraws.FlushDrawRed, hand.BoardTexture.TurnFlushDraw);
 
             PlayerHand gus = hand.PlayersByName["Gus"].CurrentHand, jo = hand.PlayersByName["Jo"].CurrentHand;
             Assert.Equal(ExactPositions.Cutoff, jo.ExactPosition);
