@@ -58,7 +58,7 @@ namespace NoteCaddy.Business
                     percent /= this.databases.Count;
                     if (this.CancellationPending)
                         break;
-                    this.ReportProgress(percent, "Processing database: " + db.DbName + " player: " + p.Name);
+                    this.ReportProgress(percent, "Processing database: " + db.Name + " player: " + p.Name);
                 }
                 idx++;
             }

@@ -113,7 +113,7 @@ namespace NoteCaddy.Business
 						return hands;
 				}
 
-				AbstractPostgre db = GlobalController.Databases.First(d => d.DbName.ToLower() == databaseName.ToLower());
+				AbstractPostgre db = GlobalController.Databases.First(d => d.Name.ToLower() == databaseName.ToLower());
 
 				System.Data.DataTable dt = db.GetPlayerNoteHistory(playerID);
 				List<long> gamenumbers = new List<long>();

@@ -89,7 +89,7 @@ namespace NoteCaddy.Business
             try
             {
                 List<string> result = new List<string>();
-                AbstractPostgre db = model.Databases.First(d => d.DbName.ToLower() == databaseName.ToLower());
+                AbstractPostgre db = model.Databases.First(d => d.Name.ToLower() == databaseName.ToLower());
                 if (db.GetType() != typeof(Hm2Postgre))
                 {
                     return new List<string>();

@@ -76,7 +76,7 @@ namespace NoteCaddy.Business
                         return model.SessionNotes.GetPlayerSessionNotes(playerID, tableWithoutBigBlind);
                     }
 
-                var db = model.Databases.First(d => d.DbName.ToLower() == databaseName.ToLower());
+                var db = model.Databases.First(d => d.Name.ToLower() == databaseName.ToLower());
                 if (db.GetType() != typeof(Hm2Postgre))
                     return new List<NoteDetails>();
                 return NoteCache.GetPlayerNotes(playerID, db, pokerGameType, numberOfPlayers, tourneyNumber, isImmediate,
@@ -100,7 +100,7 @@ namespace NoteCaddy.Business
                model.SessionNotes.TableSessionStates[tableWithoutBigBlind] != "All Notes")
                 return model.SessionNotes.GetPlayerSessionNotes(playerID, tableWithoutBigBlind);
 
-            var db = model.Databases.First(d => d.DbName.ToLower() == databaseName.ToLower());
+            var db = model.Databases.First(d => d.Name.ToLower() == databaseName.ToLower());
             if (db.GetType() != typeof(Hm2Postgre))
                 return new List<NoteDetails>();
             return NoteCache.GetPlayerNotes(playerID, db, pokerGameType, numberOfPlayers, tourneyNumber, isImmediate,

@@ -28,7 +28,6 @@ namespace RennoRio.Business.Database
         private readonly Dictionary<int, Player> pendingPlayers = new Dictionary<int, Player>();
 
         public string Name { get; set; }
-        public string DbName { get; set; }
         public bool IsHem { get; set; }
         public bool IsHighlight { get; set; }
         public bool IsSeparateGroupsWithSpace { get; set; }
@@ -116,7 +115,7 @@ namespace RennoRio.Business.Database
                 {
                     builder.Database = name;
                     NpgsqlConnectionStringBuilder pooled = new NpgsqlConnectionStringBuilder(builder.ConnectionString) { Pooling = true };
-                    Hm2Postgre database = new Hm2Postgre { Name = name, DbName = name, ConnectionString = pooled.ConnectionString };
+                    Hm2Postgre database = new Hm2Postgre { Name = name, ConnectionString = pooled.ConnectionString };
                     try
                     {
                         using (NpgsqlConnection connection = new NpgsqlConnection(builder.ConnectionString))

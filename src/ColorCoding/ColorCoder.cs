@@ -32,7 +32,7 @@ namespace NoteCaddy.Business.ColorCoding
         public event EventHandler<EventArgs> processComplete;
 
         public int CurrentDatabase { get; private set; }
-        public string CurrentDatabaseName { get { return databases[CurrentDatabase].DbName; } }
+        public string CurrentDatabaseName { get { return databases[CurrentDatabase].Name; } }
         public int ThreadCount { get; set; }
         public int CurrentDatabasePlayers { get; private set; }
         public int CurrentPlayer { get; private set; }
@@ -69,7 +69,7 @@ namespace NoteCaddy.Business.ColorCoding
             {
                 for (var i = 0; i < databases.Count; i++)
                 {
-                    if (databases[i].DbName == startDatabase)
+                    if (databases[i].Name == startDatabase)
                     {
                         this.CurrentDatabase = i;
                         break;
@@ -318,7 +318,7 @@ namespace NoteCaddy.Business.ColorCoding
                             if (definition.IsStatsMeetCriteria(playerName, site, stats, databases, isLogging, out requiredCriteria, true))
                             {
                                 Logger.WriteLog("Definition: " + definition.Description + " matched for player " + playerName);
-                                playerProcessed(this, new ColorCodeArgs() { PlayerName = playerName, ColorCode = definition, DatabaseName = this.databases[playerDatabase].DbName, PlayerID = playerID });
+                                playerProcessed(this, new ColorCodeArgs() { PlayerName = playerName, ColorCode = definition, DatabaseName = this.databases[playerDatabase].Name, PlayerID = playerID });
                                 isColorCoded = true;
                                 break;
                             }
@@ -333,7 +333,7 @@ namespace NoteCaddy.Business.ColorCoding
 
                     if (!isColorCoded)
                     {
-                        playerProcessed(this, new ColorCodeArgs() { PlayerName = playerName, ColorCode = null, DatabaseName = this.databases[playerDatabase].DbName, PlayerID = playerID });
+                        playerProcessed(this, new ColorCodeArgs() { PlayerName = playerName, ColorCode = null, DatabaseName = this.databases[playerDatabase].Name, PlayerID = playerID });
                     }
                 }
                 catch (Exception ex)

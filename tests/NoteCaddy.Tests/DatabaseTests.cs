@@ -367,7 +367,7 @@ Seat 3: Carol (small blind) folded before Flop
         public void DatabasesAreFoundByTheHostsTablesAndAnUnreachableServerGivesNone()
         {
             List<AbstractPostgre> found = AbstractPostgre.GetDatabases(TestDatabase.Host, TestDatabase.Port, TestDatabase.User, TestDatabase.Password, "", false);
-            Assert.Contains(found, d => d.Name == db.Name && d.DbName == db.Name && d is Hm2Postgre);
+            Assert.Contains(found, d => d.Name == db.Name && d is Hm2Postgre);
             Assert.DoesNotContain(found, d => d.Name == "postgres");
 
             Assert.Empty(AbstractPostgre.GetDatabases("127.0.0.1", 1, "postgres", "postgres", db.Name, false));

@@ -137,7 +137,7 @@ Seat 2: Hero (big blind) collected ($0.10)
         private List<NoteDetails> Ask(CaddyModel model, string tableName, string gameType = "Holdem NL", int players = 6, string tourney = "", bool critical = false,
             bool omahaPaid = true, int averageStack = 0, int upperLimit = 9999)
         {
-            return model.PlayerNotes.GetCaddyNotes(store.Db.Database.DbName, Id("Villain"), gameType, players, tourney, false, critical, true, omahaPaid, averageStack, upperLimit, tableName);
+            return model.PlayerNotes.GetCaddyNotes(store.Db.Database.Name, Id("Villain"), gameType, players, tourney, false, critical, true, omahaPaid, averageStack, upperLimit, tableName);
         }
 
         private static string Names(IEnumerable<NoteDetails> notes)
@@ -188,7 +188,7 @@ Seat 2: Hero (big blind) collected ($0.10)
                 e.ReturnedValue = 25.5m;
             };
 
-            List<NoteDetails> notes = model.PlayerNotes.GetCaddyNotesImmediately(store.Db.Database.DbName, Id("Villain"), "Holdem NL", 6, "", false, false, true, true, 0, 9999, "Gamma");
+            List<NoteDetails> notes = model.PlayerNotes.GetCaddyNotesImmediately(store.Db.Database.Name, Id("Villain"), "Holdem NL", 6, "", false, false, true, true, 0, 9999, "Gamma");
 
             Assert.Equal("Loose,Opens,Limps,Folds,Deep,Critical", Names(notes));
             Assert.Equal(1, notes[0].ExpressionResult);
@@ -247,7 +247,7 @@ Seat 2: Hero (big blind) collected ($0.10)
             model.SessionNotes.EntireTableSession("Gamma");
             Assert.Equal("Opens 5/10", Counts(Ask(model, "Gamma (0.05/0.10)", upperLimit: 1)));
             Assert.Equal(new[] { "hand", "hand" }, model.SessionNotes.GetPlayerNoteHistoryHands(Id("Villain"), opens.ID, "Gamma"));
-            Assert.Equal("Opens 5/10", Counts(model.PlayerNotes.GetCaddyNotesImmediately(store.Db.Database.DbName, Id("Villain"), "Holdem NL", 6, "", false, false, true, true, 0, 1, "Gamma (0.05/0.10)")));
+            Assert.Equal("Opens 5/10", Counts(model.PlayerNotes.GetCaddyNotesImmediately(store.Db.Database.Name, Id("Villain"), "Holdem NL", 6, "", false, false, true, true, 0, 1, "Gamma (0.05/0.10)")));
 
             model.SessionNotes.SetAllNotes("Gamma");
             Assert.Equal("Folds 5/10", Counts(Ask(model, "", upperLimit: 1)));
