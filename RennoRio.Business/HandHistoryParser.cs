@@ -178,11 +178,12 @@ namespace RennoRio.Business
                     string board = string.Join(" ", BracketRegex.Matches(line).Cast<Match>().Select(m => m.Groups["cards"].Value));
                     int saw = seats.Count(s => !s.IsFolded);
                     List<decimal> left = seats.Where(s => !s.IsFolded).Select(s => s.Stack - s.Invested).OrderByDescending(x => x).ToList();
+                    decimal effectiveStack = left[Math.Min(1, left.Count - 1)] / hand.BigBlind;
                     if (street == 1)
                     {
                         hand.FlopBoard = board;
                         hand.PlayersSawFlop = saw;
-                        hand.FlopEffectiveStack = left[Math.Min(1, left.Count - 1)] / hand.BigBlind;
+                        hand.FlopEffectiveStack = effectiveStack;
                         foreach (Seat s in seats.Where(s => !s.IsFolded))
                             s.Player.CurrentHand.Stats.SawFlop = 1;
                     }
@@ -190,13 +191,13 @@ namespace RennoRio.Business
                     {
                         hand.TurnBoard = board;
                         hand.PlayersSawTurn = saw;
-                        hand.TurnEffectiveStack = left[Math.Min(1, left.Count - 1)] / hand.BigBlind;
+                        hand.TurnEffectiveStack = effectiveStack;
                     }
                     else
                     {
                         hand.RiverBoard = board;
                         hand.PlayersSawRiver = saw;
-                        hand.RiverEffectiveStack = left[Math.Min(1, left.Count - 1)] / hand.BigBlind;
+                        hand.RiverEffectiveStack = effectiveStack;
                     }
                 }
                 else if (line.StartsWith("*** SHOW DOWN ***"))
